@@ -71,13 +71,13 @@ namespace BRADETO.Bo.DTMBO.Jobs
 
             string dtmDirPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-            if (!Directory.Exists(Path.Combine(dtmDirPath, @"AppData\Report")))
+            if (!Directory.Exists(Path.Combine(dtmDirPath, "AppData", "Report")))
             {
                 (_AsyncResult as AsyncOperation<object>).Complete(documentVariables);
                 return;
             }
 
-            var files = Directory.GetFiles(Path.Combine(dtmDirPath, @"AppData\Report"));
+            var files = Directory.GetFiles(Path.Combine(dtmDirPath, "AppData", "Report"));
 
             if (files.Count() != 0)
             {

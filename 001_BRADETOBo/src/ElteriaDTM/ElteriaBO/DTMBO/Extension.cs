@@ -85,7 +85,7 @@ namespace BRADETO.Bo.DTMBO
                     return FdtDataType.Integer;
             }
         }
-        internal static FdtDataType GetFdtDataType(DataType dtmDataType)
+        internal static FdtDataType GetFdtDataType(this DataType dtmDataType)
         {
             switch (dtmDataType)
             {
@@ -236,7 +236,7 @@ namespace BRADETO.Bo.DTMBO
             }
         }
 
-        internal static byte ConversionOfBytes(uint twoByteData)
+        internal static byte ConversionOfBytes(this uint twoByteData)
         {
             byte[] x = BitConverter.GetBytes(twoByteData);
             return x[STARTINDEX];

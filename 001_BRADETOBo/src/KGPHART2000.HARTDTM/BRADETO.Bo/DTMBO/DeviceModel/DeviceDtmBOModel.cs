@@ -162,8 +162,8 @@ namespace BRADETO.Bo.DTMBO.DeviceModel
                 DeviceInitializationJob initJob = _JobManager.CreateJob(typeof(DeviceInitializationJob), new object[] { dtmName, tempUnpackPath, _LanguageID, _FdiService, errorCallback, _JobManager, _Log }) as DeviceInitializationJob;
                 if (initJob != null)
                 {
-                    initializeOperation = _JobManager.BeginJob(initJob.JobId, callback, asyncState);
                     initJob.OnDeviceInitialized += OnDeviceInitialized;
+                    initializeOperation = _JobManager.BeginJob(initJob.JobId, callback, asyncState);
                 }
                 _Log.Info(string.Format("DeviceDtmBOModel :: BeginInitialize: Returning asyncOperation {0} ", initializeOperation));
                 return initializeOperation;
