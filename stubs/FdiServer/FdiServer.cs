@@ -331,7 +331,7 @@ namespace uFDI.Client.Hosting.Proxy
 
         private IAsyncResult Run<T>(AsyncCallback callback, object asyncState, Func<List<Action>, T> work)
         {
-            return Run(new AsyncOperation<T>(Guid.NewGuid(), callback, asyncState), true, events => work(events));
+            return Run(new AsyncOperation<T>(Guid.NewGuid(), callback, asyncState), true, work);
         }
 
         /// <summary>
@@ -351,7 +351,7 @@ namespace uFDI.Client.Hosting.Proxy
                     Monitor.Enter(_Lock, ref taken);
                 }
                 result = work(events);
-                pending = _PendingActions.Values.Any(action => action.Operation == (object)operation);
+                pending = locked && _PendingActions.Values.Any(action => action.Operation == (object)operation);
             }
             catch (Exception e)
             {
@@ -392,27 +392,12 @@ namespace uFDI.Client.Hosting.Proxy
 
         public IEnumerable<CatalogItem> GetCatalogs(string packagePath)
         {
-            return ReadPackages().Select(package => new CatalogItem
+            return ReadPackages().Select(package =>
             {
-                PackageId = package.Attribute("Id"),
-                Manufacturer = package.Attribute("Manufacturer"),
-                Version = package.Attribute("Version"),
-                PackageType = (PackageType)Enum.Parse(typeof(PackageType), package.Attribute("Type") ?? "DEVICE", true),
-                DeviceTypes = new List<DeviceTypeItem>
-                {
-                    new DeviceTypeItem
-                    {
-                        DeviceName = package.Attribute("DeviceName"),
-                        SupportedDeviceVersions = package.Attribute("DeviceVersions"),
-                        ListOfCommunicationInterfaces = new List<CommunicationInterface>
-                        {
-                            new CommunicationInterface
-                            {
-                                Manufacturer = package.Attribute("Manufacturer"), DeviceModel = package.Attribute("DeviceModel"), CommunicationProfiles = new List<string> { package.Attribute("Profile") }
-                            }
-                        }
-                    }
-                }
+                var profile = new CommunicationInterface { Manufacturer = package.Attribute("Manufacturer"), DeviceModel = package.Attribute("DeviceModel"), CommunicationProfiles = new List<string> { package.Attribute("Profile") } };
+                var deviceType = new DeviceTypeItem { DeviceName = package.Attribute("DeviceName"), SupportedDeviceVersions = package.Attribute("DeviceVersions"), ListOfCommunicationInterfaces = new List<CommunicationInterface> { profile } };
+                var type = (PackageType)Enum.Parse(typeof(PackageType), package.Attribute("Type") ?? "DEVICE", true);
+                return new CatalogItem { PackageId = package.Attribute("Id"), Manufacturer = package.Attribute("Manufacturer"), Version = package.Attribute("Version"), PackageType = type, DeviceTypes = new List<DeviceTypeItem> { deviceType } };
             }).ToList();
         }
 
@@ -458,7 +443,11 @@ namespace uFDI.Client.Hosting.Proxy
 
         public IAsyncResult BeginDisableCommunication(string instanceId, DisableReason reason, AsyncCallback callback, object asyncState)
         {
-            return Run(callback, asyncState, events => !(GetInstance(instanceId).Communication = false));
+            return Run(callback, asyncState, events =>
+            {
+                GetInstance(instanceId).Communication = false;
+                return true;
+            });
         }
         public bool EndDisableCommunication(IAsyncResult asyncResult) { return End<bool>(asyncResult); }
 
@@ -569,8 +558,8 @@ namespace uFDI.Client.Hosting.Proxy
         {
             return Run(callback, asyncState, events =>
             {
-                var subscription = new Subscription { InstanceId = GetInstance(instanceId) == null ? null : instanceId, ContextId = ContextId(editContext) };
-                _Subscriptions[++_NextId] = subscription;
+                GetInstance(instanceId);
+                _Subscriptions[++_NextId] = new Subscription { InstanceId = instanceId, ContextId = ContextId(editContext) };
                 return new SubscriptionData { SubscriptionId = new SubscriptionId { Id = _NextId } };
             });
         }
@@ -624,7 +613,8 @@ namespace uFDI.Client.Hosting.Proxy
         {
             return Run(callback, asyncState, events =>
             {
-                var context = new EditContext { InstanceId = GetInstance(instanceId) == null ? null : instanceId, ParentId = ContextId(parentEditContext) };
+                GetInstance(instanceId);
+                var context = new EditContext { InstanceId = instanceId, ParentId = ContextId(parentEditContext) };
                 var reference = new EditContextReference { Identifier = Guid.NewGuid().ToString() };
                 _EditContexts[reference.Identifier] = context;
                 return reference;

@@ -28,6 +28,7 @@ namespace uDTMBase.Common
     {
         public string UserName { get; set; }
         public string UserRole { get; set; }
+        public FDTUserInformation FDTUserInformation { get; set; }
     }
 
     public class DtmInfo
@@ -42,6 +43,8 @@ namespace uDTMBase.Common
         public DTMState StateMachine { get; set; }
         public Protocols Protocol { get; set; }
         public UserInfo UserInfo { get; set; }
+        public string Descriptor { get; set; }
+        public string DtmDataState { get; set; }
 
         public DtmInfo Clone() { return (DtmInfo)MemberwiseClone(); }
     }
@@ -432,6 +435,7 @@ namespace uDTMBase.DeviceDtm
 
         public void OnActiveXInit(string invokeId, IUDtmBOConnector uDTMBOConnector) { lock (_UiConnectors) { _UiConnectors[invokeId] = uDTMBOConnector; } }
         public void OnActiveXRelease(string invokeId) { lock (_UiConnectors) { _UiConnectors.Remove(invokeId); } }
+        public DtmInfo GetDtmInfo() { return _DtmInfo.Clone(); }
 
         private List<IUDtmBOConnector> UiConnectors() { lock (_UiConnectors) { return new List<IUDtmBOConnector>(_UiConnectors.Values); } }
 

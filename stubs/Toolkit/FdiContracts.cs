@@ -302,6 +302,7 @@ namespace uFdiDtm.DataContracts.Catalog
     {
         public string PackageId { get; set; }
         public string Manufacturer { get; set; }
+        public string ManufacturerName { get { return Manufacturer; } }
         public string Version { get; set; }
         public PackageType PackageType { get; set; }
         public List<DeviceTypeItem> DeviceTypes { get; set; }

@@ -44,6 +44,22 @@ namespace uDTM.DataTypes
         [XmlAttribute] public MessageButtons MessageButtons { get; set; }
         [XmlAttribute] public MessageType MessageType { get; set; }
         [XmlAttribute] public ResultMessage ResultMessage { get; set; }
+        [XmlAttribute] public MessageDefault MessageDefault { get; set; }
+    }
+
+    public enum MessageDefault { OkDefault, DefaultButton2 }
+
+    public enum UserLevel { observer, @operator, maintenance, planningEngineer, Administrator }
+
+    public class FDTUserInformation
+    {
+        [XmlAttribute] public UserLevel UserLevel { get; set; }
+    }
+
+    /// <summary>FDT dtmDataState values, as DtmInfo.DtmDataState carries them.</summary>
+    public static class DtmDataState
+    {
+        public const string AllDataLoaded = "allDataLoaded";
     }
 
     public class DtmDeviceType
@@ -208,7 +224,7 @@ namespace uDTM.DataTypes
         [XmlAttribute] public string Descriptor { get; set; }
     }
 
-    public enum CompareStatusFlag { ValuesEqual, ValuesDiffer }
+    public enum CompareStatusFlag { ValuesDifferent, ValuesEqual }
     public enum CommunicationErrorsEnum { IncorrectParameters, NoResponse }
 
     public class StatusInformation { public List<EnumeratorEntry> EnumeratorEntries { get; set; } }

@@ -82,6 +82,7 @@ namespace uDTM.Core
         string ShowUserDialog(string userMessageXml);
         void OnActiveXInit(string invokeId, IUDtmBOConnector uDTMBOConnector);
         void OnActiveXRelease(string invokeId);
+        uDTMBase.Common.DtmInfo GetDtmInfo();
     }
 }
 

@@ -1,7 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
-using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
@@ -9,16 +7,6 @@ namespace BRADETO.Tests
 {
     public class LifecycleTests
     {
-        private static bool Eventually(Func<bool> condition)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition() && watch.ElapsedMilliseconds < 10000)
-            {
-                Thread.Sleep(20);
-            }
-            return condition();
-        }
-
         private static string[] FunctionNames(string functionsXml)
         {
             return XElement.Parse(functionsXml).Descendants().Select(e => (string)e.Attribute("Name")).Where(n => n != null).ToArray();
@@ -43,7 +31,7 @@ namespace BRADETO.Tests
                 var frame = new TestFrame();
                 Assert.True(frame.Create().InitNew());
 
-                Assert.True(Eventually(() => !FunctionNames(frame.Dtm.GetFunctions()).Contains("OfflineMenuGroup")));
+                Assert.True(TestFrame.Eventually(() => !FunctionNames(frame.Dtm.GetFunctions()).Contains("OfflineMenuGroup")));
                 Assert.Contains("OnlineMenuGroup", FunctionNames(frame.Dtm.GetFunctions()));
             }
         }

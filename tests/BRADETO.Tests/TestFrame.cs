@@ -1,5 +1,9 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
 using System.Threading;
+using System.Xml.Linq;
 using BRADETO.Bo.DTMBO;
 using Jigfdt.Fdt100;
 
@@ -36,6 +40,26 @@ namespace BRADETO.Tests
                 Dtm.SetCommunication(this);
             }
             return Dtm;
+        }
+
+        /// <summary>Waits up to ten seconds for something the DTM does on another thread.</summary>
+        public static bool Eventually(Func<bool> condition)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition() && watch.ElapsedMilliseconds < 10000)
+            {
+                Thread.Sleep(20);
+            }
+            return condition();
+        }
+
+        /// <summary>The offline value of one parameter, as GetParameters hands it to the frame; null when absent.</summary>
+        public string Parameter(string path)
+        {
+            return XElement.Parse(Dtm.GetParameters("")).Descendants("DtmVariable")
+                .Where(v => (string)v.Element("Name") == path)
+                .Select(v => v.Element("Value").Element("Variant").Elements().Last().Elements().First().Value)
+                .FirstOrDefault();
         }
 
         public bool WaitFinished()
