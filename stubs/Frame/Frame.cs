@@ -90,6 +90,7 @@ namespace Frame
         {
             _Dtm = new DeviceDtmBo();
             ((IDtm)_Dtm).Environment("BRITEBEX_1", this);
+            ((IDtm)_Dtm).Config("<FDTUserInformation UserLevel=\"planningEngineer\" />");
             return _Dtm;
         }
 

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Runtime.Serialization;
 using System.Threading;
 using System.Xml;
@@ -213,32 +214,18 @@ namespace uDTM.Common
         }
     }
 
-    /// <summary>Data contract serialization of a type; any type found at run time travels with its name.</summary>
+    /// <summary>Data contract serialization of a type; the FDI data types (and lists of them) are known types.</summary>
     public static class DataContractSerializer<T>
     {
-        private class AnyTypeResolver : DataContractResolver
-        {
-            public override bool TryResolveType(Type type, Type declaredType, DataContractResolver knownTypeResolver, out XmlDictionaryString typeName, out XmlDictionaryString typeNamespace)
-            {
-                if (knownTypeResolver.TryResolveType(type, declaredType, null, out typeName, out typeNamespace))
-                {
-                    return true;
-                }
-                var dictionary = new XmlDictionary();
-                typeName = dictionary.Add(type.AssemblyQualifiedName);
-                typeNamespace = dictionary.Add("urn:type");
-                return true;
-            }
-
-            public override Type ResolveName(string typeName, string typeNamespace, Type declaredType, DataContractResolver knownTypeResolver)
-            {
-                return typeNamespace == "urn:type" ? Type.GetType(typeName) : knownTypeResolver.ResolveName(typeName, typeNamespace, declaredType, null);
-            }
-        }
+        private static readonly List<Type> _FdiTypes = typeof(uDTMList<>).Assembly.GetExportedTypes()
+            .Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition && t.GetConstructor(Type.EmptyTypes) != null
+                && (t.Namespace.StartsWith("uFDI") || t.Namespace.StartsWith("uFdiDtm.DataContracts")))
+            .SelectMany(t => new[] { t, typeof(uDTMList<>).MakeGenericType(t) })
+            .Concat(new[] { typeof(uFDI.Infrastructure.Datatypes.ArrayValue<uFDI.Infrastructure.Datatypes.DataValue>) }).ToList();
 
         private static System.Runtime.Serialization.DataContractSerializer Create(IEnumerable<Type> knownTypes)
         {
-            return new System.Runtime.Serialization.DataContractSerializer(typeof(T), knownTypes, int.MaxValue, false, false, null, new AnyTypeResolver());
+            return new System.Runtime.Serialization.DataContractSerializer(typeof(T), _FdiTypes.Concat(knownTypes ?? new Type[0]));
         }
 
         public static string Serialize(T value, IEnumerable<Type> knownTypes = null)

@@ -26,8 +26,6 @@ namespace uDTMBase.Common
 
     public class UserInfo
     {
-        public string UserName { get; set; }
-        public string UserRole { get; set; }
         public FDTUserInformation FDTUserInformation { get; set; }
     }
 
@@ -333,6 +331,13 @@ namespace uDTMBase.DeviceDtm
             _FdtContainer = frame;
             _DtmEvents = frame;
             return true;
+        }
+
+        /// <summary>The frame's user (FDTUserInformation document).</summary>
+        bool IDtm.Config(string userInformation)
+        {
+            _DtmInfo.UserInfo = new UserInfo { FDTUserInformation = Serializer<FDTUserInformation>.Deserialize(userInformation) };
+            return _DtmInfo.UserInfo.FDTUserInformation != null;
         }
 
         public bool InitNew()

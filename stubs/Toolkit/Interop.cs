@@ -27,10 +27,11 @@ namespace Jigfdt.Fdt100
     {
     }
 
-    /// <summary>The DTM as the frame sees it; Environment hands it the frame.</summary>
+    /// <summary>The DTM as the frame sees it; Environment hands it the frame, Config the user.</summary>
     public interface IDtm
     {
         bool Environment(string systemTag, IFdtContainer frame);
+        bool Config(string userInformation);
     }
 
     /// <summary>A communication channel of the frame.</summary>

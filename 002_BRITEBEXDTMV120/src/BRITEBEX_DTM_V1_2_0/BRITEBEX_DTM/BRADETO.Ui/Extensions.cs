@@ -5,9 +5,9 @@ using WinMsgBoxResult = System.Windows.MessageBoxResult;
 
 namespace BRADETO.Ui
 {
-    class Extensions
+    static class Extensions
     {
-        public static MessageButtons ConvertToFdtMessageButtons(WinMsgBoxButton winMsgBoxBtn)
+        public static MessageButtons ConvertToFdtMessageButtons(this WinMsgBoxButton winMsgBoxBtn)
         {
             MessageButtons msgButton = MessageButtons.ButtonOk;
 
@@ -36,7 +36,7 @@ namespace BRADETO.Ui
             return msgButton;
         }
 
-        public static MessageType ConvertToFdtMessageType(WinMsgBoxImage winMsgBoxType)
+        public static MessageType ConvertToFdtMessageType(this WinMsgBoxImage winMsgBoxType)
         {
             MessageType messageType = MessageType.MessageInformation;
 
@@ -65,7 +65,7 @@ namespace BRADETO.Ui
             return messageType;
         }
 
-        public static WinMsgBoxResult ConvertToWinMsgBoxResult(ResultMessage fdtMsgBoxResult)
+        public static WinMsgBoxResult ConvertToWinMsgBoxResult(this ResultMessage fdtMsgBoxResult)
         {
             WinMsgBoxResult winResult = WinMsgBoxResult.Cancel;
 

@@ -9,6 +9,8 @@ using uFdiDtm.Common.Utility;
 using uFdiDtm.DataContracts;
 using uFdiDtm.DataContracts.ActionManagement;
 using uFdiDtm.DataContracts.Catalog;
+using uFdiDtm.DataContracts.Router;
+using uFdiDtm.DeviceBO.Interfaces;
 using uFdiDtm.DeviceUI;
 using uDTM.Common;
 using uDTM.Core2;

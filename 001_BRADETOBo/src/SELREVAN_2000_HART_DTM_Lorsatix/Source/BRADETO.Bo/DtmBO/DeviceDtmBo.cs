@@ -1244,6 +1244,7 @@ namespace BRADETO.Bo.DTMBO
                 {
                     _Log.Error(e.ToString());
                 }
+                UpdateDeviceStatus();
             }
         }
 
