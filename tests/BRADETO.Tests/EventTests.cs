@@ -13,14 +13,13 @@ namespace BRADETO.Tests
 {
     public class EventTests
     {
-        private const string Damping = "/ParameterSet/damping";
-        private static readonly string Offline = TestConnector.Serialize(EditContextReference.OfflineParameters);
-        private static readonly string Online = TestConnector.Serialize(EditContextReference.OnlineParameters);
+        private const string Damping = TestConnector.Damping;
+        private static readonly string Offline = TestConnector.Offline;
+        private static readonly string Online = TestConnector.Online;
 
         private static void Write(TestConnector ui, string editContext, float damping)
         {
-            string write = TestConnector.Serialize(new uDTMList<WriteSpecifier>(new WriteSpecifier(new NodeSpecifier(Damping, false), new FloatValue(damping))));
-            ui.Call(id => ui.Frame.Dtm.Write(ui.InstanceId, id, editContext, write, false));
+            ui.Call(id => ui.Frame.Dtm.Write(ui.InstanceId, id, editContext, TestConnector.WriteValue(Damping, new FloatValue(damping)), false));
         }
 
         private static string InvokeAction(TestConnector ui, string action)

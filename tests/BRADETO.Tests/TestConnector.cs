@@ -4,6 +4,8 @@ using System.Linq;
 using uDTM.Common;
 using uDTM.Core;
 using uDTM.Core2;
+using uFDI.Infrastructure.Datatypes;
+using uFDI.Infrastructure.DeviceAccess;
 using uFdiDtm.DataContracts;
 
 namespace BRADETO.Tests
@@ -19,6 +21,9 @@ namespace BRADETO.Tests
         public readonly List<KeyValuePair<EventTypes2, object>> Events = new List<KeyValuePair<EventTypes2, object>>();
         public readonly List<KeyValuePair<StatusBarEventTypes, string>> StatusBar = new List<KeyValuePair<StatusBarEventTypes, string>>();
         public const string InvokeId = "ActiveX-1";
+        public const string Damping = "/ParameterSet/damping";
+        public static readonly string Offline = Serialize(EditContextReference.OfflineParameters);
+        public static readonly string Online = Serialize(EditContextReference.OnlineParameters);
 
         public TestFrame Frame { get; private set; }
         public string InstanceId { get; private set; }
@@ -35,6 +40,8 @@ namespace BRADETO.Tests
         }
 
         public static string Serialize<T>(T value) { return DataContractSerializer<T>.Serialize(value, null); }
+
+        public static string WriteValue(string path, DataValue value) { return Serialize(new uDTMList<WriteSpecifier>(new WriteSpecifier(new NodeSpecifier(path, false), value))); }
 
         /// <summary>Calls the DTM with a new invoke id and waits for the response to it.</summary>
         public FdiResponse Call(Action<string> call)

@@ -12,12 +12,11 @@ namespace BRADETO.Tests
 {
     public class UiChannelTests
     {
-        private const string Damping = "/ParameterSet/damping";
-        private static readonly string Offline = TestConnector.Serialize(EditContextReference.OfflineParameters);
-        private static readonly string Online = TestConnector.Serialize(EditContextReference.OnlineParameters);
+        private const string Damping = TestConnector.Damping;
+        private static readonly string Offline = TestConnector.Offline;
+        private static readonly string Online = TestConnector.Online;
 
         private static string ReadValue(string path, bool online = false) { return TestConnector.Serialize(new uDTMList<ReadSpecifier>(new ReadSpecifier(new NodeSpecifier(path, online), AttributeType.Value))); }
-        private static string WriteValue(string path, DataValue value) { return TestConnector.Serialize(new uDTMList<WriteSpecifier>(new WriteSpecifier(new NodeSpecifier(path, false), value))); }
 
         private static object Read(TestConnector ui, string editContext, string path)
         {
@@ -52,7 +51,7 @@ namespace BRADETO.Tests
             Assert.Equal(0.5f, Read(ui, Offline, Damping));
             Assert.Equal(1.5f, Read(ui, Online, Damping));
 
-            FdiResponse write = ui.Call(id => ui.Frame.Dtm.Write(ui.InstanceId, id, Offline, WriteValue(Damping, new FloatValue(3f)), false));
+            FdiResponse write = ui.Call(id => ui.Frame.Dtm.Write(ui.InstanceId, id, Offline, TestConnector.WriteValue(Damping, new FloatValue(3f)), false));
             Assert.Equal(StatusCode.Good, ((uDTMList<WriteResult>)write.ResponseData).Single().StatusCode);
             Assert.Equal(3f, Read(ui, Offline, Damping));
         }
@@ -74,7 +73,7 @@ namespace BRADETO.Tests
             TestConnector ui = TestConnector.Open();
             string editContext = TestConnector.Serialize(CreateEditContext(ui, Offline));
 
-            ui.Call(id => ui.Frame.Dtm.Write(ui.InstanceId, id, editContext, WriteValue(Damping, new FloatValue(4f)), false));
+            ui.Call(id => ui.Frame.Dtm.Write(ui.InstanceId, id, editContext, TestConnector.WriteValue(Damping, new FloatValue(4f)), false));
             Assert.Equal(0.5f, Read(ui, Offline, Damping));
 
             FdiResponse commit = ui.Call(id => ui.Frame.Dtm.CommitEditContext(ui.InstanceId, id, editContext, true));
@@ -91,7 +90,7 @@ namespace BRADETO.Tests
             {
                 TestConnector ui = TestConnector.Open(connect: true);
                 string editContext = TestConnector.Serialize(CreateEditContext(ui, Online));
-                ui.Call(id => ui.Frame.Dtm.Write(ui.InstanceId, id, editContext, WriteValue("/ParameterSet/poll_address", new IntValue(5)), false));
+                ui.Call(id => ui.Frame.Dtm.Write(ui.InstanceId, id, editContext, TestConnector.WriteValue("/ParameterSet/poll_address", new IntValue(5)), false));
 
                 FdiResponse commit = ui.Call(id => ui.Frame.Dtm.CommitEditContext(ui.InstanceId, id, editContext, true));
 
@@ -106,7 +105,7 @@ namespace BRADETO.Tests
         {
             TestConnector ui = TestConnector.Open(connect: true);
             string editContext = TestConnector.Serialize(CreateEditContext(ui, Online));
-            ui.Call(id => ui.Frame.Dtm.Write(ui.InstanceId, id, editContext, WriteValue(Damping, new FloatValue(2f)), false));
+            ui.Call(id => ui.Frame.Dtm.Write(ui.InstanceId, id, editContext, TestConnector.WriteValue(Damping, new FloatValue(2f)), false));
             ui.Frame.DialogAnswer = "buttonNo";
 
             FdiResponse refused = ui.Call(id => ui.Frame.Dtm.CommitEditContext(ui.InstanceId, id, editContext, true));
