@@ -16,7 +16,7 @@ using uDTMBase.DeviceDtm.DeviceModel;
 
 namespace uDTMBase.Common
 {
-    public enum Protocols { HART, PROFIBUS, FOUNDATION }
+    public enum Protocols { HART }
 
     public enum DTMState
     {

@@ -58,7 +58,7 @@ namespace uFDI.Infrastructure.Datatypes
 
 namespace uFDI.Infrastructure
 {
-    public enum ParameterClassT { CONTAINED, DYNAMIC, LOCAL }
+    public enum ParameterClassT { CONTAINED, DYNAMIC }
 
     public class ParameterT
     {
@@ -230,7 +230,7 @@ namespace uFdiDtm.DataContracts
         public DataValue Value { get; set; }
     }
 
-    public enum ErrorCode { None, Unknown, DataSetInUse, NodeNotFound, InvalidValue, NotConnected, Cancelled }
+    public enum ErrorCode { None, Unknown, DataSetInUse, NodeNotFound, InvalidValue, NotConnected }
 
     /// <summary>An FDI server error with its code.</summary>
     public class FdiException : Exception
@@ -419,7 +419,7 @@ namespace uFdiDtm.DataContracts.UpDownload
 
 namespace uFdiDtm.DataContracts.Router
 {
-    public enum UipStyle { Wpf, WinForms }
+    public enum UipStyle { Wpf }
 
     public class UipDownloadResult
     {

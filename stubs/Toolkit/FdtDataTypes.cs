@@ -225,7 +225,7 @@ namespace uDTM.DataTypes
     }
 
     public enum CompareStatusFlag { ValuesDifferent, ValuesEqual }
-    public enum CommunicationErrorsEnum { IncorrectParameters, NoResponse }
+    public enum CommunicationErrorsEnum { IncorrectParameters }
 
     public class StatusInformation { public List<EnumeratorEntry> EnumeratorEntries { get; set; } }
 
@@ -309,7 +309,7 @@ namespace uDTM.DataTypes
         [Description("{036D1496-387B-11D4-86E1-00E0987270B9}")] DEVICENET
     }
 
-    public enum CommunicationType { Master, Slave }
+    public enum CommunicationType { Master }
     public class CommunicationTypeEntry { public CommunicationType CommunicationType { get; set; } }
 
     public class BusCategory

@@ -13,19 +13,15 @@ namespace BRADETO.Tests
 {
     public class EventTests
     {
-        private const string Damping = TestConnector.Damping;
-        private static readonly string Offline = TestConnector.Offline;
-        private static readonly string Online = TestConnector.Online;
-
         private static void Write(TestConnector ui, string editContext, float damping)
         {
-            ui.Call(id => ui.Frame.Dtm.Write(ui.InstanceId, id, editContext, TestConnector.WriteValue(Damping, new FloatValue(damping)), false));
+            ui.Call(id => ui.Frame.Dtm.Write(ui.InstanceId, id, editContext, TestConnector.WriteValue(TestConnector.Damping, new FloatValue(damping)), false));
         }
 
         private static string InvokeAction(TestConnector ui, string action)
         {
             string invokeId = Guid.NewGuid().ToString();
-            ui.Frame.Dtm.InvokeAction(invokeId, ui.InstanceId, Online, Guid.NewGuid(), TestConnector.Serialize(new NodeSpecifier(action, true)));
+            ui.Frame.Dtm.InvokeAction(invokeId, ui.InstanceId, TestConnector.Online, Guid.NewGuid(), TestConnector.Serialize(new NodeSpecifier(action, true)));
             return invokeId;
         }
 
@@ -33,12 +29,12 @@ namespace BRADETO.Tests
         public void SubscribedValueChangesReachTheUiUntilUnsubscribed()
         {
             TestConnector ui = TestConnector.Open();
-            var subscription = (SubscriptionData)ui.Call(id => ui.Frame.Dtm.CreateSubscription(ui.InstanceId, id, Offline, 1000)).ResponseData;
+            var subscription = (SubscriptionData)ui.Call(id => ui.Frame.Dtm.CreateSubscription(ui.InstanceId, id, TestConnector.Offline, 1000)).ResponseData;
             string subscriptionId = TestConnector.Serialize(subscription.SubscriptionId);
-            string items = TestConnector.Serialize(new uDTMList<MonitoredItemSpecifier>(new MonitoredItemSpecifier { Node = new NodeSpecifier(Damping, false) }));
+            string items = TestConnector.Serialize(new uDTMList<MonitoredItemSpecifier>(new MonitoredItemSpecifier { Node = new NodeSpecifier(TestConnector.Damping, false) }));
             var subscribed = (uDTMList<SubscribeResult>)ui.Call(id => ui.Frame.Dtm.Subscribe(ui.InstanceId, id, subscriptionId, items, false)).ResponseData;
 
-            Write(ui, Offline, 7f);
+            Write(ui, TestConnector.Offline, 7f);
 
             Assert.True(TestFrame.Eventually(() => ui.EventsOf(EventTypes2.OnDataValueChanged).Count == 1));
             var change = DataContractSerializer<DataChangeNotifications>.Deserialize((string)ui.EventsOf(EventTypes2.OnDataValueChanged)[0]);
@@ -48,7 +44,7 @@ namespace BRADETO.Tests
             string ids = TestConnector.Serialize(new uDTMList<MonitoredItemId>(subscribed.Select(s => s.MonitoredItemId)));
             ui.Call(id => ui.Frame.Dtm.Unsubscribe(ui.InstanceId, id, subscriptionId, ids));
             ui.Call(id => ui.Frame.Dtm.DeleteSubscription(ui.InstanceId, id, subscriptionId));
-            Write(ui, Offline, 8f);
+            Write(ui, TestConnector.Offline, 8f);
             System.Threading.Thread.Sleep(200);
             Assert.Single(ui.EventsOf(EventTypes2.OnDataValueChanged));
         }
@@ -73,7 +69,7 @@ namespace BRADETO.Tests
 
             var request = DataContractSerializer<BuiltinArgs>.Deserialize((string)ui.EventsOf(EventTypes2.OnHandleActionRequested).Single());
             Assert.False(ui.Frame.Dtm.PrepareToReleaseCommunication());
-            Assert.Null(ui.Frame.Parameter(Damping));
+            Assert.Null(ui.Frame.Parameter(TestConnector.Damping));
 
             string ignored = Guid.NewGuid().ToString();
             ui.Frame.Dtm.SendActionResponse(ui.InstanceId, ignored, request.TransactionId, "");
@@ -93,7 +89,7 @@ namespace BRADETO.Tests
         {
             TestConnector ui = TestConnector.Open(connect: true);
 
-            Write(ui, Online, 2f);
+            Write(ui, TestConnector.Online, 2f);
 
             var warning = DataContractSerializer<WarningMessageDialogData>.Deserialize((string)ui.EventsOf(EventTypes2.OnWarningMessageDialog).Single());
             Assert.Equal("Changing the damping changes the loop response.", warning.MessageText);

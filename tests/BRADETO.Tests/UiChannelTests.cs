@@ -12,10 +12,6 @@ namespace BRADETO.Tests
 {
     public class UiChannelTests
     {
-        private const string Damping = TestConnector.Damping;
-        private static readonly string Offline = TestConnector.Offline;
-        private static readonly string Online = TestConnector.Online;
-
         private static string ReadValue(string path, bool online = false) { return TestConnector.Serialize(new uDTMList<ReadSpecifier>(new ReadSpecifier(new NodeSpecifier(path, online), AttributeType.Value))); }
 
         private static object Read(TestConnector ui, string editContext, string path)
@@ -45,15 +41,15 @@ namespace BRADETO.Tests
         {
             TestConnector ui = TestConnector.Open(connect: true);
 
-            FdiResponse browse = ui.Call(id => ui.Frame.Dtm.Browse(ui.InstanceId, id, Offline, TestConnector.Serialize(new NodeSpecifier("/offline_root_menu/setup", false))));
+            FdiResponse browse = ui.Call(id => ui.Frame.Dtm.Browse(ui.InstanceId, id, TestConnector.Offline, TestConnector.Serialize(new NodeSpecifier("/offline_root_menu/setup", false))));
             Assert.Contains("damping", ((uDTMList<BrowseResult>)browse.ResponseData).Select(b => b.Name));
 
-            Assert.Equal(0.5f, Read(ui, Offline, Damping));
-            Assert.Equal(1.5f, Read(ui, Online, Damping));
+            Assert.Equal(0.5f, Read(ui, TestConnector.Offline, TestConnector.Damping));
+            Assert.Equal(1.5f, Read(ui, TestConnector.Online, TestConnector.Damping));
 
-            FdiResponse write = ui.Call(id => ui.Frame.Dtm.Write(ui.InstanceId, id, Offline, TestConnector.WriteValue(Damping, new FloatValue(3f)), false));
+            FdiResponse write = ui.Call(id => ui.Frame.Dtm.Write(ui.InstanceId, id, TestConnector.Offline, TestConnector.WriteValue(TestConnector.Damping, new FloatValue(3f)), false));
             Assert.Equal(StatusCode.Good, ((uDTMList<WriteResult>)write.ResponseData).Single().StatusCode);
-            Assert.Equal(3f, Read(ui, Offline, Damping));
+            Assert.Equal(3f, Read(ui, TestConnector.Offline, TestConnector.Damping));
         }
 
         [Fact]
@@ -61,7 +57,7 @@ namespace BRADETO.Tests
         {
             TestConnector ui = TestConnector.Open();
 
-            FdiResponse response = ui.Call(id => ui.Frame.Dtm.Read(ui.InstanceId, id, Offline, ReadValue("/ParameterSet/unknown"), false, 0));
+            FdiResponse response = ui.Call(id => ui.Frame.Dtm.Read(ui.InstanceId, id, TestConnector.Offline, ReadValue("/ParameterSet/unknown"), false, 0));
 
             Assert.True(response.IsErrorResponse);
             Assert.Equal(ErrorCode.NodeNotFound, response.ErrorCode);
@@ -71,14 +67,14 @@ namespace BRADETO.Tests
         public void EditContextCommitAppliesItsWritesToTheDataSet()
         {
             TestConnector ui = TestConnector.Open();
-            string editContext = TestConnector.Serialize(CreateEditContext(ui, Offline));
+            string editContext = TestConnector.Serialize(CreateEditContext(ui, TestConnector.Offline));
 
-            ui.Call(id => ui.Frame.Dtm.Write(ui.InstanceId, id, editContext, TestConnector.WriteValue(Damping, new FloatValue(4f)), false));
-            Assert.Equal(0.5f, Read(ui, Offline, Damping));
+            ui.Call(id => ui.Frame.Dtm.Write(ui.InstanceId, id, editContext, TestConnector.WriteValue(TestConnector.Damping, new FloatValue(4f)), false));
+            Assert.Equal(0.5f, Read(ui, TestConnector.Offline, TestConnector.Damping));
 
             FdiResponse commit = ui.Call(id => ui.Frame.Dtm.CommitEditContext(ui.InstanceId, id, editContext, true));
             Assert.Equal(CommitResultCode.Success, ((CommitResult)commit.ResponseData).ResultCode);
-            Assert.Equal(4f, Read(ui, Offline, Damping));
+            Assert.Equal(4f, Read(ui, TestConnector.Offline, TestConnector.Damping));
 
             Assert.False(ui.Call(id => ui.Frame.Dtm.CloseEditContext(ui.InstanceId, id, editContext)).IsErrorResponse);
         }
@@ -89,7 +85,7 @@ namespace BRADETO.Tests
             using (new PackageFolder(package => package.Replace("Type=\"INT32\" Min=\"0\"", "Type=\"INT32\" Refused=\"true\" Min=\"0\"")))
             {
                 TestConnector ui = TestConnector.Open(connect: true);
-                string editContext = TestConnector.Serialize(CreateEditContext(ui, Online));
+                string editContext = TestConnector.Serialize(CreateEditContext(ui, TestConnector.Online));
                 ui.Call(id => ui.Frame.Dtm.Write(ui.InstanceId, id, editContext, TestConnector.WriteValue("/ParameterSet/poll_address", new IntValue(5)), false));
 
                 FdiResponse commit = ui.Call(id => ui.Frame.Dtm.CommitEditContext(ui.InstanceId, id, editContext, true));
@@ -104,26 +100,26 @@ namespace BRADETO.Tests
         public void CommitOfALoopWarningVariableAsksTheFrameFirst()
         {
             TestConnector ui = TestConnector.Open(connect: true);
-            string editContext = TestConnector.Serialize(CreateEditContext(ui, Online));
-            ui.Call(id => ui.Frame.Dtm.Write(ui.InstanceId, id, editContext, TestConnector.WriteValue(Damping, new FloatValue(2f)), false));
+            string editContext = TestConnector.Serialize(CreateEditContext(ui, TestConnector.Online));
+            ui.Call(id => ui.Frame.Dtm.Write(ui.InstanceId, id, editContext, TestConnector.WriteValue(TestConnector.Damping, new FloatValue(2f)), false));
             ui.Frame.DialogAnswer = "buttonNo";
 
             FdiResponse refused = ui.Call(id => ui.Frame.Dtm.CommitEditContext(ui.InstanceId, id, editContext, true));
 
             Assert.Contains(ui.Frame.Dialogs, d => d.Contains("Loop warning"));
             Assert.Null(refused.ResponseData);
-            Assert.Equal(1.5f, Read(ui, Online, Damping));
+            Assert.Equal(1.5f, Read(ui, TestConnector.Online, TestConnector.Damping));
 
             ui.Frame.DialogAnswer = "buttonOK";
             ui.Call(id => ui.Frame.Dtm.CommitEditContext(ui.InstanceId, id, editContext, true));
-            Assert.Equal(2f, Read(ui, Online, Damping));
+            Assert.Equal(2f, Read(ui, TestConnector.Online, TestConnector.Damping));
         }
 
         [Fact]
         public void LocksAndDirectAccessGuardTheirRequests()
         {
             TestConnector ui = TestConnector.Open(connect: true);
-            string node = TestConnector.Serialize(new NodeSpecifier(Damping, true));
+            string node = TestConnector.Serialize(new NodeSpecifier(TestConnector.Damping, true));
 
             Assert.False(ui.Call(id => ui.Frame.Dtm.InitLock(ui.InstanceId, id, node, "test")).IsErrorResponse);
             Assert.Equal(ErrorCode.DataSetInUse, ui.Call(id => ui.Frame.Dtm.InitLock(ui.InstanceId, id, node, "test")).ErrorCode);
@@ -152,7 +148,7 @@ namespace BRADETO.Tests
         {
             TestConnector ui = TestConnector.Open(connect: true);
             string invokeId = Guid.NewGuid().ToString();
-            ui.Frame.Dtm.InvokeAction(invokeId, ui.InstanceId, Online, Guid.NewGuid(), TestConnector.Serialize(new NodeSpecifier("/ActionSet/SetZero", true)));
+            ui.Frame.Dtm.InvokeAction(invokeId, ui.InstanceId, TestConnector.Online, Guid.NewGuid(), TestConnector.Serialize(new NodeSpecifier("/ActionSet/SetZero", true)));
             Assert.DoesNotContain(ui.Responses, r => r.InvokeId == invokeId);
 
             ui.Frame.Dtm.Cancel(invokeId);
@@ -168,7 +164,7 @@ namespace BRADETO.Tests
             ui.Frame.Dtm.OnActiveXRelease2(TestConnector.InvokeId);
 
             string invokeId = Guid.NewGuid().ToString();
-            ui.Frame.Dtm.Read(ui.InstanceId, invokeId, Offline, ReadValue(Damping), false, 0);
+            ui.Frame.Dtm.Read(ui.InstanceId, invokeId, TestConnector.Offline, ReadValue(TestConnector.Damping), false, 0);
 
             Assert.Empty(ui.Responses);
         }
