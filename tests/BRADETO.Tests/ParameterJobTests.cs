@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Frame;
 using uDTM.Common;
@@ -73,10 +75,20 @@ namespace BRADETO.Tests
 
             XElement[] variables = XElement.Parse(frame.Dtm.GetParameters("")).Descendants("Variant").ToArray();
 
-            Assert.Equal(new[] { "Ascii", "Float", "Float", "Int" }, variables.Select(v => v.Element("DataType").Value));
+            Assert.Equal(new[] { "Ascii", "Float", "Enum", "Float", "Int" }, variables.Select(v => v.Element("DataType").Value));
             Assert.Equal("PT-101", frame.Parameter("/ParameterSet/tag"));
             Assert.Equal("0.5", frame.Parameter(Damping));
+            Assert.Equal("12", frame.Parameter("/ParameterSet/pv_unit"));
             Assert.Null(frame.Parameter("/ParameterSet/pv"));
+
+            using (new PackageFolder(package => package.Replace("Type=\"FLOAT\" Unit=\"kPa\" UnitId=\"12\" Min=\"-100\" Max=\"1000\" Offline=\"100\"",
+                "Type=\"DOUBLE\" Unit=\"kPa\" UnitId=\"12\" Min=\"-100\" Max=\"1000\" Offline=\"-50\"")))
+            {
+                frame = new TestFrame();
+                frame.CreateInitialized();
+
+                Assert.Equal("-50", frame.Parameter("/ParameterSet/upper_range"));
+            }
         }
 
         [Fact]
@@ -142,6 +154,18 @@ namespace BRADETO.Tests
             Assert.Contains(offline.Descendants("DocumentVariable"), v => (string)v.Attribute("Display") == "kPa");
             Assert.Contains(online.Descendants("DocumentVariable"), v => (string)v.Attribute("Display") == "1.5");
             Assert.Null(frame.Dtm.GetDocumentation(7, uDTM.DataTypes.OperationMode.Offline));
+
+            string report = Path.Combine(Path.GetDirectoryName(typeof(BRADETO.Bo.DTMBO.DeviceDtmBo).Assembly.Location), "AppData", "Report", "BRITEBEX_Report.xml");
+            File.Move(report, report + ".off");
+            try
+            {
+                Task<string> print = Task.Run(() => frame.Dtm.GetDocumentation(1, uDTM.DataTypes.OperationMode.Offline));
+                Assert.True(TestFrame.Eventually(() => print.IsCompleted));
+            }
+            finally
+            {
+                File.Move(report + ".off", report);
+            }
         }
 
         [Fact]

@@ -102,7 +102,7 @@ namespace BRADETO.Tests
             TestConnector ui = TestConnector.Open(connect: true);
             string editContext = TestConnector.Serialize(CreateEditContext(ui, TestConnector.Online));
             ui.Call(id => ui.Frame.Dtm.Write(ui.InstanceId, id, editContext, TestConnector.WriteValue(TestConnector.Damping, new FloatValue(2f)), false));
-            ui.Frame.DialogAnswer = "buttonNo";
+            ui.Frame.DialogAnswer = "buttonCancel";
 
             FdiResponse refused = ui.Call(id => ui.Frame.Dtm.CommitEditContext(ui.InstanceId, id, editContext, true));
 

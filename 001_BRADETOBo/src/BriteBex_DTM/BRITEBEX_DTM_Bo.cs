@@ -77,9 +77,11 @@ namespace BRADETO.Bo.DTMBO.Jobs
                 NodeSpecifier node = new NodeSpecifier("SetParameters", true);
                 _FdiServiceClientProxy.BeginInitLock(_InstanceId, node, "SetParameters", new AsyncCallback((result) =>
                 {
+                    bool locked = false;
                     try
                     {
                         _FdiServiceClientProxy.EndInitLock(result);
+                        locked = true;
 
                         _FdiServiceClientProxy.BeginWrite(_InstanceId, EditContextReference.OfflineParameters, parameters, false, new AsyncCallback((callBack) =>
                         {
@@ -95,14 +97,17 @@ namespace BRADETO.Bo.DTMBO.Jobs
                             catch (Exception ex)
                             {
                                 _Logger.Exception("JobSetParameters::SetDtmVariables:Exception occured in EndWrite", ex);
-                                (_AsyncResult as AsyncOperation<object>).Complete(true);
+                                ExitLock(node);
                             }
                         }), null);
                     }
                     catch (Exception ex)
                     {
                         _Logger.Exception("JobSetParameters::SetDtmVariables:Exception occured in EndInitLock", ex);
-                        (_AsyncResult as AsyncOperation<object>).Complete(true);
+                        if (locked)
+                            ExitLock(node);
+                        else
+                            (_AsyncResult as AsyncOperation<object>).Complete(true);
                     }
                 }), null);
             }

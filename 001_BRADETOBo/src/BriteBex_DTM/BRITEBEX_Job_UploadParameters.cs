@@ -154,6 +154,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
                                 sendDialogResponse(DialogResponse.CONTINUE);
                                 break;
                             }
+                            sendDialogResponse(DialogResponse.CONTINUE);
                             break;
                         }
                     default:

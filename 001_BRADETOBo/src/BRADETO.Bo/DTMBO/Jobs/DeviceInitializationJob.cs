@@ -86,8 +86,8 @@ namespace BRADETO.Bo.DTMBO.Jobs
                 //installed FDT package DTMpath
 
                 string dtmLocation = Path.Combine(_PackagePath, catalogItem.PackageId);
-                //validate the file is available
-                if (File.Exists(dtmLocation))
+                //validate the folder is available
+                if (Directory.Exists(dtmLocation))
                 {
                     GrantAccess(dtmLocation);
                 }

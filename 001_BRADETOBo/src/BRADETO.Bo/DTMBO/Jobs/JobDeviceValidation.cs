@@ -35,21 +35,30 @@ namespace BRADETO.Bo.DTMBO.Jobs
             {
                 result = _FdiClientServiceProxy.BeginValidateDeviceType(_InstanceId, (obj) =>
                           {
-                              string  addInfo = _FdiClientServiceProxy.EndValidateDeviceType(obj);
-                              _DeviceModel.DeviceInfo = CommunicationStatus.Fine;
-                              if (!String.IsNullOrEmpty(addInfo))
+                              try
                               {
-                                  _DeviceModel.DeviceInfo = CommunicationStatus.Alarm;
-                                  _Logger.Error(string.Format("DeviceValidation::Invalid Device Type code is connected. Additional Info -{0}", addInfo));
-                                  _ErrorCallBack(string.Format("Invalid Device Type code is connected. \nAdditional Info - {0}", addInfo));
+                                  string  addInfo = _FdiClientServiceProxy.EndValidateDeviceType(obj);
+                                  _DeviceModel.DeviceInfo = CommunicationStatus.Fine;
+                                  if (!String.IsNullOrEmpty(addInfo))
+                                  {
+                                      _DeviceModel.DeviceInfo = CommunicationStatus.Alarm;
+                                      _Logger.Error(string.Format("DeviceValidation::Invalid Device Type code is connected. Additional Info -{0}", addInfo));
+                                      _ErrorCallBack(string.Format("Invalid Device Type code is connected. \nAdditional Info - {0}", addInfo));
+                                  }
+                                  ((AsyncOperation<Object>)_AsyncResult).Complete(String.IsNullOrEmpty(addInfo));
                               }
-                              ((AsyncOperation<Object>)_AsyncResult).Complete(String.IsNullOrEmpty(addInfo));
+                              catch (Exception ex)
+                              {
+                                  _Logger.Exception($"JobDeviceValidation ::Execute : Exception  occured {ex.Message}", ex);
+                                  ((AsyncOperation<Object>)_AsyncResult).Complete(false);
+                              }
                           }, null);
                 result.AsyncWaitHandle.WaitOne();
             }
             catch (Exception ex)
             {
                 _Logger.Exception($"JobDeviceValidation ::Execute : Exception  occured {ex.Message}", ex);
+                ((AsyncOperation<Object>)_AsyncResult).Complete(false);
             }
         }
     }

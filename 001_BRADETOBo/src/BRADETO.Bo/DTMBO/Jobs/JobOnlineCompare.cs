@@ -224,7 +224,8 @@ namespace BRADETO.Bo.DTMBO.Jobs
                         readspecifiers.Add(new ReadSpecifier(new NodeSpecifier("/offline_root_menu/UID", false), AttributeType.Value));
                     }
                     FilterOfflineParameters(readspecifiers, useOnline);
-                    _DeviceModel.OfflineParameterMap = _OfflineParameters;
+                    if (_OfflineParameters.Count > 0)
+                        _DeviceModel.OfflineParameterMap = _OfflineParameters;
                 }
                 else
                 {
@@ -323,7 +324,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
 
             foreach (ReadResult readspecifier in readResult)
             {
-                if (readspecifier.StatusCode != StatusCode.Ok && readspecifier.Value != null && !(readspecifier.Value is StringValue) && readspecifier.Value.Value != null)
+                if (readspecifier.StatusCode != StatusCode.Ok || readspecifier.Value == null || !(readspecifier.Value is StringValue) || readspecifier.Value.Value == null)
                 {
                     continue;
                 }
@@ -393,6 +394,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
             catch (Exception ex)
             {
                 _Log.Error(String.Format("JobOnlineCompare::ReadItems:Failed to process the Begin Read, exception occured {0}", ex.ToString()));
+                dsframe.Continue = false;
             }
 
             Dispatcher.PushFrame(dsframe);

@@ -164,6 +164,10 @@ namespace BRADETO.Bo.DTMBO.Jobs
 
                     (_AsyncResult as AsyncOperation<object>).Complete(documentVariables);
                 }
+                else
+                {
+                    (_AsyncResult as AsyncOperation<object>).Complete(documentVariables);
+                }
             }
             else
             {

@@ -357,7 +357,7 @@ namespace BRADETO.Ui
                 bool result = false;
 
                 _MenuType = menu;
-                _ProgressBar.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
+                _ProgressBar.Dispatcher.Invoke(DispatcherPriority.Normal,
                 new Action(() =>
                 {
                     if (menu == "About")
@@ -390,6 +390,8 @@ namespace BRADETO.Ui
                         {
                             PackageInfo packageInfo = DataContractSerializer<PackageInfo>.Deserialize(response, null);
 
+                            _OnlineRootMenus.Clear();
+                            _OfflineRootMenus.Clear();
                             if (packageInfo !=null && packageInfo.InstanceInfo !=null && packageInfo.InstanceInfo.EntryPoints !=null)
                             {
                                 AddDeviceRootMenuList(packageInfo.InstanceInfo.EntryPoints,menu);

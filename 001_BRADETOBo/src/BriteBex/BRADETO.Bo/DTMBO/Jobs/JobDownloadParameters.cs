@@ -157,6 +157,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
                             sendDilogResponse(DialogResponse.Ok);
                             return;
                         }
+                        sendDilogResponse(DialogResponse.Ok);
                         break;
 
                     default:

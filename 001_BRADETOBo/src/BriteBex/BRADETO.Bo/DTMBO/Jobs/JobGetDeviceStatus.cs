@@ -85,6 +85,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
                 {
                     _Log.Exception("uFDIDTM::UpdateDeviceStatus:Exception occured in BeginInvokeAction", ex);
                     DeviceStatusExitLock(node);
+                    _AsyncResult.Complete(deviceStatusConfig);
                 }
             }, null);
         }

@@ -87,7 +87,8 @@ namespace BRADETO.Bo.DTMBO.Jobs
                     }
 
                     FilterOfflineParameters(attributesToRead);
-                    _DeviceModel.OfflineParameterMap = _OfflineParameters;
+                    if (_OfflineParameters.Count > 0)
+                        _DeviceModel.OfflineParameterMap = _OfflineParameters;
                 }
                 else
                 {
@@ -182,7 +183,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
                                                     break;
                                                 }
                                                 double parsedvalue;
-                                                double.TryParse(value.ToString(), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out parsedvalue);
+                                                double.TryParse(value.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out parsedvalue);
                                                 dtmVar = DtmVariable.CreateNumberVariable(name, dataFormat, parsedvalue, string.Empty, string.Empty);
                                                 break;
 
@@ -193,6 +194,8 @@ namespace BRADETO.Bo.DTMBO.Jobs
                                                     _Logger.Info($"JobGetParameters :: Execute: value is null");
                                                     dtmVar = null;
                                                 }
+                                                else
+                                                    dtmVar = DtmVariable.CreateNumberVariable(name, dataFormat, value, string.Empty, string.Empty);
                                                 break;
 
                                             case FdtDataType.Date:
@@ -301,7 +304,18 @@ namespace BRADETO.Bo.DTMBO.Jobs
                                     ((AsyncOperation<object>)_AsyncResult).Complete(dtmVariables);
                                 });
                                 //---Invoke the process Asychronyously
-                                processor.BeginInvoke(null, null);
+                                processor.BeginInvoke(processed =>
+                                {
+                                    try
+                                    {
+                                        processor.EndInvoke(processed);
+                                    }
+                                    catch (Exception e3)
+                                    {
+                                        _Logger.Info($"JobGetParameters::Execute:Failed to get Parameters, exception occured {e3}");
+                                        ((AsyncOperation<object>)_AsyncResult).Complete(dtmVariables);
+                                    }
+                                }, null);
                             }
                             else
                             {
@@ -337,7 +351,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
 
             foreach (var result in parameterReads)
             {
-                if (result.StatusCode != StatusCode.Success && result.Value != null && !(result.Value is uFDI.Infrastructure.Datatypes.StringValue) && result.Value.Value != null)
+                if (result.StatusCode != StatusCode.Success || result.Value == null || !(result.Value is uFDI.Infrastructure.Datatypes.StringValue) || result.Value.Value == null)
                     continue;
                 UidLayoutInformation uidLayoutInformation = null;
                 if (result.Value != null) uidLayoutInformation = Serializer<UidLayoutInformation>.Deserialize(result.Value.Value.ToString());
@@ -398,6 +412,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
             catch (Exception ex)
             {
                 _Logger.Error($"JobGetParameters::ReadItems:Failed to process the Begin Read, exception occured {ex.ToString()}");
+                dsframe.Continue = false;
             }
 
             Dispatcher.PushFrame(dsframe);

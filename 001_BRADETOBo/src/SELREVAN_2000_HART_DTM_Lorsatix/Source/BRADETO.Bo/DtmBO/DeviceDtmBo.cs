@@ -805,7 +805,8 @@ namespace BRADETO.Bo.DTMBO
 
                 if (strStorage == null)
                 {
-                    strStorage = new List<PersistantStorage>();
+                    _Log.Error("DeviceDtmBo:: (-) Save(UCOMIStream pStream, bool fClearDirty): Failed to collect the dtm instance data");
+                    return;
                 }
 
                 var content = Serializer<List<PersistantStorage>>.Serialize(strStorage, null, null);
@@ -841,7 +842,10 @@ namespace BRADETO.Bo.DTMBO
                 {
                     var strStorage = GetDataToPersist();
                     if (strStorage == null)
-                    { strStorage = new List<PersistantStorage>(); }
+                    {
+                        _Log.Error("DeviceDtmBo:: (-) Save(UCOMIPropertyBag pPropBag, bool fClearDirty, bool fSaveAllProperties): Failed to collect the dtm instance data");
+                        return;
+                    }
 
                     var content = Serializer<List<PersistantStorage>>.Serialize(strStorage, null, null);
                     _Log.Info("DeviceDtmBo::Save::Persisted data => " + content);
@@ -1877,7 +1881,7 @@ namespace BRADETO.Bo.DTMBO
                     };
 
                     string result = _DeviceDtmImpl.ShowUserDialog(confirmMessage);
-                    if (result == "buttonNo")
+                    if (result == "buttonNo" || result == "buttonCancel")
                     {
                         InvokeUiResponse(response);
                         return;
@@ -1979,6 +1983,7 @@ namespace BRADETO.Bo.DTMBO
                 catch (Exception ex)
                 {
                     _Log.Exception("DeviceDtmBo::CommitEditContext:Failed to commit the requested editContext Item, Exception Occured {ex.Message}", ex);
+                    _DeviceDtmImpl.UnlockDataSet();
                     response.IsErrorResponse = true;
                     response.ErrorCode = ex.ToErrorCode();
                     response.ResponseData = ex == null ? null : ex.InnerException == null ? null : ex.InnerException.Message;
@@ -2301,6 +2306,11 @@ namespace BRADETO.Bo.DTMBO
                     ErrorCode = ex.ToErrorCode(),
                     ResponseData = ex == null ? null : ex.InnerException == null ? null : ex.InnerException.Message
                 };
+                if (_DeviceModel != null)
+                {
+                    _DeviceModel.IsActionInProgress = false;
+                    InvokeActionNotification(false);
+                }
                 InvokeUiResponse(response);
             }
             _Log.Info("DeviceDtmBo (-) InvokeAction");

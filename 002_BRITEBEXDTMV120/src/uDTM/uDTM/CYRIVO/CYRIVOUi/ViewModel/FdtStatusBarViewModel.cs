@@ -617,6 +617,7 @@ namespace BRADETO.Ui.ViewModel
                     _EditContextManager.ActiveEditContextChanged -= ActiveEditContextChanged;
                     _EditContextManager = null;
                 }
+                ActiveEditContextChanged(_ActiveEditContext, null);
 
                 this.CommStatusIcon = null;
                 this.ChangesInDevice = null;
