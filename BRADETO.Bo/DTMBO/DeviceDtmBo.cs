@@ -75,7 +75,7 @@ namespace BRADETO.Bo.DTMBO
             _ActiveXMap2 = new Dictionary<string, IUDtmBOConnector2>();
             _InvokeIdMap = new Dictionary<string, IAsyncResult>();
             _DataChangeCallbackMap = new Dictionary<SubscriptionId, DataChangeCallback>();
-            _Resources = GetResourceManger(CultureInfo.GetCultureInfo((int)_DtmInfo.LanguageID));
+            _Resources = GetResourceManager(CultureInfo.GetCultureInfo((int)_DtmInfo.LanguageID));
             _LoopWarningVariables = new uDTMList<BrowseResult>();
             _ModifiedVariables = new uDTMList<WriteSpecifier>();
             _PersistantStorageMap = new List<PersistantStorage>();
@@ -125,13 +125,13 @@ namespace BRADETO.Bo.DTMBO
             }
 
             _Log.Info(string.Format("DeviceDtmBo::IsDtmCatalogManagerRunningInAMS :: Process name {0}", currentProcess.MainModule.FileName));
-            string strFdmLocation = Path.GetDirectoryName(currentProcess.MainModule.FileName);
-            _Log.Info(string.Format("DeviceDtmBo::IsDtmCatalogManagerRunningInAMS ::AMS path {0}", strFdmLocation));
+            string strAmsLocation = Path.GetDirectoryName(currentProcess.MainModule.FileName);
+            _Log.Info(string.Format("DeviceDtmBo::IsDtmCatalogManagerRunningInAMS ::AMS path {0}", strAmsLocation));
 
-            if (Directory.Exists(strFdmLocation))
+            if (Directory.Exists(strAmsLocation))
             {
                 // Files in Directory
-                string[] files = Directory.GetFiles(strFdmLocation);
+                string[] files = Directory.GetFiles(strAmsLocation);
 
                 if (files.Count<string>() > 0)
                 {
@@ -355,7 +355,7 @@ namespace BRADETO.Bo.DTMBO
 
         #region Private Methods
 
-        private ResourceManager GetResourceManger(CultureInfo culture)
+        private ResourceManager GetResourceManager(CultureInfo culture)
         {
             if (culture.Name == "en-US")
             {
@@ -363,7 +363,7 @@ namespace BRADETO.Bo.DTMBO
             }
             else if (culture.Name == "ru-RU")
             {
-                return new ResourceManager("BRADETO.Bo.AppData.Resources.Strings.Resources-RU", typeof(DeviceDtmBo).Assembly); ;
+                return new ResourceManager("BRADETO.Bo.AppData.Resources.Strings.Resources-RU", typeof(DeviceDtmBo).Assembly);
             }
             else if (culture.Name == "zh-CN")
             {
@@ -484,20 +484,20 @@ namespace BRADETO.Bo.DTMBO
         protected override UDeviceDtmImpl GetProtocolSpecificDeviceDtmImpln(Protocols protocol)
         {
             _Log.Info("DeviceDtmBo (+) GetProtocolSpecificDeviceDtmImpln");
-            UDeviceDtmImpl DeviceDtmImpl = null;
+            UDeviceDtmImpl deviceDtmImpl = null;
             if (protocol == Protocols.HART)
             {
-                DeviceDtmImpl = new UHartDeviceDtmImpln(_DtmInfo, _FrameInfo, _ParentDtmnfo, _DeviceModel, _FdtContainer, _Package, _Log, this);
+                deviceDtmImpl = new UHartDeviceDtmImpln(_DtmInfo, _FrameInfo, _ParentDtmnfo, _DeviceModel, _FdtContainer, _Package, _Log, this);
                 _ChannelConfigurationFile = "HartDtmChannels.xml";
             }
 
             _Log.Info("DeviceDtmBo :: GetProtocolSpecificDeviceDtmImpln: Returning Device DtmImpl");
-            return DeviceDtmImpl;
+            return deviceDtmImpl;
         }
 
         protected override void InitializeDtmFunctions()
         {
-            _Resources = GetResourceManger(CultureInfo.GetCultureInfo((int)_DtmInfo.LanguageID));
+            _Resources = GetResourceManager(CultureInfo.GetCultureInfo((int)_DtmInfo.LanguageID));
             _DtmFunctions = new FdtDtmFunctions();
             Functions group = new Functions()
             {
@@ -556,9 +556,9 @@ namespace BRADETO.Bo.DTMBO
             _DtmFunctions.Functions.FunctionList = new List<Function>();
             _DtmFunctions.Functions.FunctionList.Add(about);
 
-            _DtmFunctions.DefaultFunctionId = 1230;
-            _DtmFunctions.OfflinedefaultFunctionId = 1232;
-            _DtmFunctions.OnlinedefaultFunctionId = 1231;
+            _DtmFunctions.DefaultFunctionId = about.FunctionId;
+            _DtmFunctions.OfflinedefaultFunctionId = offLineMenu.FunctionId;
+            _DtmFunctions.OnlinedefaultFunctionId = onlineMenu.FunctionId;
         }
 
         protected override IUDeviceDtmBOModel CreateDeviceModel()
@@ -746,8 +746,8 @@ namespace BRADETO.Bo.DTMBO
             List<PersistantStorage> persistantStorageMap = new List<PersistantStorage>();
             uDTMBase.Common.DtmInfo tmpDtmInfo = _DtmInfo.Clone();
             tmpDtmInfo.UserInfo = null;
-            string serializeDevicetInfo = Serializer<DtmInfo>.Serialize(tmpDtmInfo, null, null);
-            if (serializeDevicetInfo == null)
+            string serializedDtmInfo = Serializer<DtmInfo>.Serialize(tmpDtmInfo, null, null);
+            if (serializedDtmInfo == null)
             {
                 _Log.Error(string.Format("DeviceDtmBo::GetDataToPersist: Failed to serialize the DtmInfo. "));
                 return null;
@@ -756,7 +756,7 @@ namespace BRADETO.Bo.DTMBO
             persistantStorageMap.Add(new PersistantStorage
             {
                 Key = "DtmInfo",
-                Value = serializeDevicetInfo
+                Value = serializedDtmInfo
             });
 
             bool bResult = _DeviceDtmImpl.Save(ref persistantStorageMap);
@@ -1033,7 +1033,7 @@ namespace BRADETO.Bo.DTMBO
                 return bResult;
             }
 
-            using (WritePersistManager WritePersisistManager = new WritePersistManager(stream, false, _Log))
+            using (WritePersistManager persistMgr = new WritePersistManager(stream, false, _Log))
             {
                 List<PersistantStorage> persistedData = new List<PersistantStorage>();
                 if (_DeviceDtmImpl != null)
@@ -1060,7 +1060,7 @@ namespace BRADETO.Bo.DTMBO
                 });
 
                 var content = Serializer<List<PersistantStorage>>.Serialize(persistedData, null, null);
-                bResult = WritePersisistManager.Write("PersistenceData", content);
+                bResult = persistMgr.Write("PersistenceData", content);
                 if (!bResult)
                 {
                     _Log.Error(string.Format("DeviceDtmBo::Export (-):  Failed to write to the stream"));
@@ -1084,10 +1084,10 @@ namespace BRADETO.Bo.DTMBO
             }
 
             List<PersistantStorage> persistedData = null;
-            using (ReadPersistManager ReadPersisistManager = new ReadPersistManager(stream, _Log))
+            using (ReadPersistManager persistenceManager = new ReadPersistManager(stream, _Log))
             {
                 object deviceData = null;
-                bResult = ReadPersisistManager.Read("PersistenceData", ref deviceData);
+                bResult = persistenceManager.Read("PersistenceData", ref deviceData);
                 if (!bResult)
                 {
                     _Log.Error(string.Format("DeviceDtmBo:: (-) Import (UCOMIStream stream): Failed to import dtm instance data,persistance data is null"));
@@ -2541,7 +2541,7 @@ namespace BRADETO.Bo.DTMBO
             string detailsParameters = string.Empty;
             string failedString = string.Empty;
 
-            failedString += string.Format(_Resources.GetString("Res_FailedparameterMessage"), "\n", "\n"); ;
+            failedString += string.Format(_Resources.GetString("Res_FailedparameterMessage"), "\n", "\n");
             foreach (FailedParameter parameter in failedParameters)
             {
                 if (parameter == null)

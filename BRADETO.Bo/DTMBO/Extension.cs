@@ -168,9 +168,9 @@ namespace BRADETO.Bo.DTMBO
             return busCategory;
         }
 
-        internal static ClassificationIdEnum GetFdtClassificationId(this ClassificationId fdiClassficiationId)
+        internal static ClassificationIdEnum GetFdtClassificationId(this ClassificationId fdiClassificationId)
         {
-            switch (fdiClassficiationId)
+            switch (fdiClassificationId)
             {
                 case ClassificationId.Unspecified:
                 case ClassificationId.Mux:
@@ -238,8 +238,8 @@ namespace BRADETO.Bo.DTMBO
 
         internal static byte ConversionOfBytes(this uint twoByteData)
         {
-            byte[] x = BitConverter.GetBytes(twoByteData);
-            return x[STARTINDEX];
+            byte[] bytes = BitConverter.GetBytes(twoByteData);
+            return bytes[STARTINDEX];
         }
     }
 }

@@ -206,8 +206,8 @@ namespace BRADETO.Bo.DTMBO.DeviceModel
             }
             else
             {
-                System.Guid valueToReturn = (asyncResult as AsyncOperation).Id;
-                result = (bool)_JobManager.EndJobWithResult(valueToReturn);
+                System.Guid jobId = (asyncResult as AsyncOperation).Id;
+                result = (bool)_JobManager.EndJobWithResult(jobId);
             }
             _Log.Info(string.Format("DeviceDtmBOModel :: EndInitialize: Returning result {0}", result));
             return result;
@@ -262,8 +262,8 @@ namespace BRADETO.Bo.DTMBO.DeviceModel
             _Log.Info("DeviceDtmBOModel (+) EndValidateDevice");
             if (asyncResult is AsyncOperation)
             {
-                System.Guid valueToReturn = (asyncResult as AsyncOperation).Id;
-                return (bool)_JobManager.EndJobWithResult(valueToReturn);
+                System.Guid jobId = (asyncResult as AsyncOperation).Id;
+                return (bool)_JobManager.EndJobWithResult(jobId);
             }
             else
             {
@@ -276,8 +276,8 @@ namespace BRADETO.Bo.DTMBO.DeviceModel
         {
             _Log.Info("DeviceDtmBOModel (+) BeginCloseEditContext");
             //Basic parameters for check. To be Error Free.
-            System.Guid AsyncGuid = (asyncResult as AsyncOperation).Id;
-            _JobManager.CancelJob(AsyncGuid);
+            System.Guid jobId = (asyncResult as AsyncOperation).Id;
+            _JobManager.CancelJob(jobId);
             _Log.Info("DeviceDtmBOModel (-) BeginCloseEditContext");
         }
 
@@ -328,16 +328,16 @@ namespace BRADETO.Bo.DTMBO.DeviceModel
         public DocumentVariables EndPrint(IAsyncResult asyncResult)
         {
             _Log.Info("DeviceDtmBOModel  (+) EndPrint");
-            System.Guid valueToReturn = (asyncResult as uDTM.Common.AsyncOperation).Id;
+            System.Guid jobId = (asyncResult as uDTM.Common.AsyncOperation).Id;
             _Log.Info("DeviceDtmBOModel :: EndPrint: Returning DocumentVariables");
-            return (DocumentVariables)_JobManager.EndJobWithResult(valueToReturn);
+            return (DocumentVariables)_JobManager.EndJobWithResult(jobId);
         }
 
         public void CancelPrint(IAsyncResult asyncResult)
         {
             _Log.Info("DeviceDtmBOModel (+) CancelPrint");
-            Guid AsyncGuid = (asyncResult as AsyncOperation).Id;
-            _JobManager.CancelJob(AsyncGuid);
+            Guid jobId = (asyncResult as AsyncOperation).Id;
+            _JobManager.CancelJob(jobId);
             _Log.Info("DeviceDtmBOModel (-) CancelPrint");
         }
 
@@ -357,16 +357,16 @@ namespace BRADETO.Bo.DTMBO.DeviceModel
         public OnlineCompareResult EndOnlineCompare(IAsyncResult asyncResult)
         {
             _Log.Info("DeviceDtmBOModel (+) EndOnlineCompare");
-            System.Guid valueToReturn = (asyncResult as uDTM.Common.AsyncOperation).Id;
+            System.Guid jobId = (asyncResult as uDTM.Common.AsyncOperation).Id;
             _Log.Info("DeviceDtmBOModel Returning OnlineCompareResult ");
-            return (OnlineCompareResult)_JobManager.EndJobWithResult(valueToReturn);
+            return (OnlineCompareResult)_JobManager.EndJobWithResult(jobId);
         }
 
         public void CancelOnlineCompare(IAsyncResult asyncResult)
         {
             _Log.Info("DeviceDtmBOModel (+) CancelOnlineCompare");
-            Guid AsyncGuid = (asyncResult as AsyncOperation).Id;
-            _JobManager.CancelJob(AsyncGuid);
+            Guid jobId = (asyncResult as AsyncOperation).Id;
+            _JobManager.CancelJob(jobId);
             _Log.Info("DeviceDtmBOModel (-) CancelOnlineCompare");
         }
 
@@ -382,16 +382,16 @@ namespace BRADETO.Bo.DTMBO.DeviceModel
         public string EndRead(IAsyncResult asyncResult)
         {
             _Log.Info("DeviceDtmBOModel (+) EndRead");
-            System.Guid valueToReturn = (asyncResult as uDTM.Common.AsyncOperation).Id;
+            System.Guid jobId = (asyncResult as uDTM.Common.AsyncOperation).Id;
             _Log.Info("DeviceDtmBOModel :: EndRead: Returning string");
-            return (string)_JobManager.EndJobWithResult(valueToReturn);
+            return (string)_JobManager.EndJobWithResult(jobId);
         }
 
         public void CancelRead(IAsyncResult asyncResult)
         {
             _Log.Info("DeviceDtmBOModel::CancelRead: (+) CancelRead");
-            System.Guid AsyncGuid = (asyncResult as AsyncOperation).Id;
-            _JobManager.CancelJob(AsyncGuid);
+            System.Guid jobId = (asyncResult as AsyncOperation).Id;
+            _JobManager.CancelJob(jobId);
             _Log.Info("DeviceDtmBOModel::CancelRead: (-) CancelRead");
         }
 
@@ -406,16 +406,16 @@ namespace BRADETO.Bo.DTMBO.DeviceModel
         public string EndWrite(IAsyncResult asyncResult)
         {
             _Log.Info("DeviceDtmBOModel (+) EndWrite");
-            System.Guid valueToReturn = (asyncResult as uDTM.Common.AsyncOperation).Id;
+            System.Guid jobId = (asyncResult as uDTM.Common.AsyncOperation).Id;
             _Log.Info("DeviceDtmBOModel :: EndWrite: Returning asyncOperation string");
-            return (string)_JobManager.EndJobWithResult(valueToReturn);
+            return (string)_JobManager.EndJobWithResult(jobId);
         }
 
         public void CancelWrite(IAsyncResult asyncResult)
         {
             _Log.Info("DeviceDtmBOModel (+) CancelWrite");
-            System.Guid AsyncGuid = (asyncResult as AsyncOperation).Id;
-            _JobManager.CancelJob(AsyncGuid);
+            System.Guid jobId = (asyncResult as AsyncOperation).Id;
+            _JobManager.CancelJob(jobId);
             _Log.Info("DeviceDtmBOModel (-) CancelWrite");
         }
 
@@ -435,9 +435,9 @@ namespace BRADETO.Bo.DTMBO.DeviceModel
         public uDTM.DataTypes.DtmVariables EndGetParameters(IAsyncResult asyncResult)
         {
             _Log.Info("DeviceDtmBOModel (+) EndGetParameters");
-            System.Guid valueToReturn = (asyncResult as uDTM.Common.AsyncOperation).Id;
+            System.Guid jobId = (asyncResult as uDTM.Common.AsyncOperation).Id;
             _Log.Info("DeviceDtmBOModel :: EndGetParameters: Returning DtmVariables ");
-            return (uDTM.DataTypes.DtmVariables)_JobManager.EndJobWithResult(valueToReturn);
+            return (uDTM.DataTypes.DtmVariables)_JobManager.EndJobWithResult(jobId);
         }
 
         public IAsyncResult BeginSetParameters(DtmVariables dtmVariables, ErrorCallback errorCallback, AsyncCallback callback, object asyncState)
@@ -456,9 +456,9 @@ namespace BRADETO.Bo.DTMBO.DeviceModel
         public bool EndSetParameters(IAsyncResult asyncResult)
         {
             _Log.Info("DeviceDtmBOModel (+) EndSetParameters");
-            System.Guid valueToReturn = (asyncResult as uDTM.Common.AsyncOperation).Id;
+            System.Guid jobId = (asyncResult as uDTM.Common.AsyncOperation).Id;
             _Log.Info("DeviceDtmBOModel :: EndSetParameters: Returning bool");
-            return (bool)_JobManager.EndJobWithResult(valueToReturn);
+            return (bool)_JobManager.EndJobWithResult(jobId);
         }
 
 
@@ -478,9 +478,9 @@ namespace BRADETO.Bo.DTMBO.DeviceModel
         public DeviceStatusConfiguration EndGetDeviceStatus(IAsyncResult asyncResult)
         {
             _Log.Info("DeviceDtmBOModel (+) EndGetDeviceStatus");
-            System.Guid valueToReturn = (asyncResult as uDTM.Common.AsyncOperation).Id;
+            System.Guid jobId = (asyncResult as uDTM.Common.AsyncOperation).Id;
             _Log.Info("DeviceDtmBOModel :: EndGetDeviceStatus: Returning DeviceStatusConfiguration ");
-            return (DeviceStatusConfiguration)_JobManager.EndJobWithResult(valueToReturn);
+            return (DeviceStatusConfiguration)_JobManager.EndJobWithResult(jobId);
         }
 
         public IAsyncResult BeginUploadRequest(System.Guid invokeId, ProgressCallback progressCallBack, AbortCallback abortCallBack, ErrorCallback errorCallback, AsyncCallback callback, object asyncState)
@@ -499,8 +499,8 @@ namespace BRADETO.Bo.DTMBO.DeviceModel
         public bool EndUploadRequest(IAsyncResult asyncResult)
         {
             _Log.Info("DeviceDtmBOModel (+) EndUploadRequest");
-            System.Guid valueToReturn = (asyncResult as uDTM.Common.AsyncOperation).Id;
-            bool result = (bool)_JobManager.EndJobWithResult(valueToReturn);
+            System.Guid jobId = (asyncResult as uDTM.Common.AsyncOperation).Id;
+            bool result = (bool)_JobManager.EndJobWithResult(jobId);
             _Log.Info("DeviceDtmBOModel :: BeginCloseEditContext: Returning bool.");
             return result;
         }
@@ -521,8 +521,8 @@ namespace BRADETO.Bo.DTMBO.DeviceModel
         public bool EndDownloadRequest(IAsyncResult asyncResult)
         {
             _Log.Info("DeviceDtmBOModel (+) EndDownloadRequest");
-            System.Guid valueToReturn = (asyncResult as uDTM.Common.AsyncOperation).Id;
-            bool result = (bool)_JobManager.EndJobWithResult(valueToReturn);
+            System.Guid jobId = (asyncResult as uDTM.Common.AsyncOperation).Id;
+            bool result = (bool)_JobManager.EndJobWithResult(jobId);
             _Log.Info("DeviceDtmBOModel :: EndDownloadRequest: Returning bool");
             return result;
         }
@@ -530,9 +530,9 @@ namespace BRADETO.Bo.DTMBO.DeviceModel
         public void CancelUploadDownloadOperation(IAsyncResult asyncResult)
         {
             _Log.Info("DeviceDtmBOModel (+) CancelUploadDownloadOperation");
-            System.Guid AsyncId = (asyncResult as uDTM.Common.AsyncOperation).Id;
+            System.Guid jobId = (asyncResult as uDTM.Common.AsyncOperation).Id;
 
-            _JobManager.CancelJob(AsyncId);
+            _JobManager.CancelJob(jobId);
             _Log.Info("DeviceDtmBOModel (-) CancelUploadDownloadOperation");
         }
 

@@ -60,14 +60,14 @@ namespace BRADETO.Bo.DTMBO.Jobs
             if (catalogs == null || catalogs.Count() == 0)
             {
                 _Log.Error("DeviceInitializationJob::Execute : catalogs is NULL.");
-                (_AsyncResult as AsyncOperation<object>).Complete(false);
+                _AsyncResult.Complete(false);
                 return;
             }
             CatalogItem catalogItem = catalogs.ToList().Find(catalog => catalog.GetDeviceName().Equals(_DtmName));
             if (catalogItem == null)
             {
                 _Log.Error("DeviceInitializationJob::Execute : catalogItem is NULL.");
-                (_AsyncResult as AsyncOperation<object>).Complete(false);
+                _AsyncResult.Complete(false);
                 return;
             }
 
@@ -79,9 +79,9 @@ namespace BRADETO.Bo.DTMBO.Jobs
             LoadPackageInfo loadPackageInfo = new LoadPackageInfo(catalogItem.PackageId, supportedInterface, selectedCommProfile, _PackagePath, _LanguageId.ToCultureName());
             try
             {
-                IAsyncResult asResult = _FdiService.BeginLoadPackageInstance(loadPackageInfo, null, null);
-                asResult.AsyncWaitHandle.WaitOne();
-                deviceInfo.InstanceInfo = _FdiService.EndLoadPackageInstance(asResult);
+                IAsyncResult asyncResult = _FdiService.BeginLoadPackageInstance(loadPackageInfo, null, null);
+                asyncResult.AsyncWaitHandle.WaitOne();
+                deviceInfo.InstanceInfo = _FdiService.EndLoadPackageInstance(asyncResult);
 
                 //installed FDT package DTMpath
 
@@ -100,7 +100,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
                 if (commInfo == null)
                 {
                     _Log.Error("DeviceInitializationJob::Execute :Communication Profile is not found for the selected Dtm.");
-                    (_AsyncResult as AsyncOperation<object>).Complete(false);
+                    _AsyncResult.Complete(false);
                     return;
                 }
                 deviceInfo.Protocol = commInfo.Protocol.ToString();
@@ -113,11 +113,11 @@ namespace BRADETO.Bo.DTMBO.Jobs
                 (_AsyncResult as AsyncOperation<object>).Complete(false);
                 return;
             }
-            catch (Exception Ex)
+            catch (Exception ex)
             {
-                _ErrorCallback.Invoke(Ex.Message);
-                _Log.Error(string.Format("DeviceInitializationJob::Execute :{0}", Ex.ToString()));
-                (_AsyncResult as AsyncOperation<object>).Complete(false);
+                _ErrorCallback.Invoke(ex.Message);
+                _Log.Error(string.Format("DeviceInitializationJob::Execute :{0}", ex.ToString()));
+                _AsyncResult.Complete(false);
                 return;
             }
 
@@ -133,7 +133,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
             {
                 _DeviceInitialized(this, deviceInfo);
             }
-            (_AsyncResult as AsyncOperation<Object>).Complete(true);
+            _AsyncResult.Complete(true);
         }
 
         //Gets the Comm profile informaton from the device package.
@@ -148,16 +148,16 @@ namespace BRADETO.Bo.DTMBO.Jobs
                 {
                     case "hart_fsk":
                         {
-                            int dvceModel = HexStringToDecimal(supportedInterface.DeviceModel);
-                            int manfField = HexStringToDecimal(supportedInterface.Manufacturer);
+                            int deviceModel = HexStringToDecimal(supportedInterface.DeviceModel);
+                            int manufacturer = HexStringToDecimal(supportedInterface.Manufacturer);
 
 
-                            vmrInfo.ModelId = string.Format("0X{0:X04}", dvceModel);
-                            if (dvceModel < 255)
+                            vmrInfo.ModelId = string.Format("0X{0:X04}", deviceModel);
+                            if (deviceModel < 255)
                             {
-                                vmrInfo.ModelId = string.Format("0X{0:X02}{1:X02}", manfField, dvceModel);
+                                vmrInfo.ModelId = string.Format("0X{0:X02}{1:X02}", manufacturer, deviceModel);
                             }
-                            vmrInfo.VendorId = string.Format("0X{0:X04}", manfField);
+                            vmrInfo.VendorId = string.Format("0X{0:X04}", manufacturer);
 
                             vmrInfo.Revision = catalogItem.DeviceTypes.FirstOrDefault().SupportedDeviceVersions;
                         }
@@ -168,22 +168,22 @@ namespace BRADETO.Bo.DTMBO.Jobs
                     case "profibus_pa":
                     case "profibus_dp":
                         {
-                            int dvceModel = HexStringToDecimal(supportedInterface.DeviceModel);
-                            int manfField = HexStringToDecimal(supportedInterface.Manufacturer);
+                            int deviceModel = HexStringToDecimal(supportedInterface.DeviceModel);
+                            int manufacturer = HexStringToDecimal(supportedInterface.Manufacturer);
 
-                            vmrInfo.ModelId = string.Format("0X{0:X04}", dvceModel);
-                            vmrInfo.VendorId = string.Format("0X{0:X04}", manfField);
+                            vmrInfo.ModelId = string.Format("0X{0:X04}", deviceModel);
+                            vmrInfo.VendorId = string.Format("0X{0:X04}", manufacturer);
 
                             vmrInfo.Revision = catalogItem.DeviceTypes.FirstOrDefault().SupportedDeviceVersions;
                         }
                         break;
                     case "ISA100_Wireless":
                         {
-                            int dvceModel = HexStringToDecimal(supportedInterface.DeviceModel);
-                            int manfField = HexStringToDecimal(supportedInterface.Manufacturer);
+                            int deviceModel = HexStringToDecimal(supportedInterface.DeviceModel);
+                            int manufacturer = HexStringToDecimal(supportedInterface.Manufacturer);
 
-                            vmrInfo.ModelId = string.Format("0X{0:X04}", dvceModel);
-                            vmrInfo.VendorId = string.Format("0X{0:X06}", manfField);
+                            vmrInfo.ModelId = string.Format("0X{0:X04}", deviceModel);
+                            vmrInfo.VendorId = string.Format("0X{0:X06}", manufacturer);
 
                             vmrInfo.Revision = catalogItem.DeviceTypes.FirstOrDefault().SupportedDeviceVersions;
                         }
@@ -201,8 +201,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
                 vmrInfo.ModelId = supportedInterface.DeviceModel;
                 vmrInfo.Revision = catalogItem.DeviceTypes.FirstOrDefault().SupportedDeviceVersions;
             }
-            CommunicationProfileInfo comminfo = new CommunicationProfileInfo(vmrInfo, commProfile);
-            return comminfo;
+            return new CommunicationProfileInfo(vmrInfo, commProfile);
 
         }
         #region private methods

@@ -45,12 +45,12 @@ namespace BRADETO.Bo.DTMBO.Jobs
                                       _Logger.Error(string.Format("DeviceValidation::Invalid Device Type code is connected. Additional Info -{0}", addInfo));
                                       _ErrorCallBack(string.Format("Invalid Device Type code is connected. \nAdditional Info - {0}", addInfo));
                                   }
-                                  ((AsyncOperation<Object>)_AsyncResult).Complete(String.IsNullOrEmpty(addInfo));
+                                  _AsyncResult.Complete(String.IsNullOrEmpty(addInfo));
                               }
                               catch (Exception ex)
                               {
                                   _Logger.Exception($"JobDeviceValidation ::Execute : Exception  occured {ex.Message}", ex);
-                                  ((AsyncOperation<Object>)_AsyncResult).Complete(false);
+                                  _AsyncResult.Complete(false);
                               }
                           }, null);
                 result.AsyncWaitHandle.WaitOne();
@@ -58,7 +58,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
             catch (Exception ex)
             {
                 _Logger.Exception($"JobDeviceValidation ::Execute : Exception  occured {ex.Message}", ex);
-                ((AsyncOperation<Object>)_AsyncResult).Complete(false);
+                _AsyncResult.Complete(false);
             }
         }
     }

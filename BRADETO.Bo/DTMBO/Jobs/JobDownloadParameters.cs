@@ -54,7 +54,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
                 _AsyncResult.Complete( false);
                 return;
             }
-            _FdiServiceClient.OnHandleUpDownloadDialogRequest += OnHandleUpDownlaodDialogRequest;
+            _FdiServiceClient.OnHandleUpDownloadDialogRequest += OnHandleUpDownloadDialogRequest;
             IAsyncResult asyncResult = _FdiServiceClient.BeginCreateEditContext(_InstanceId, EditContextReference.OnlineParameters, null, null);
             EditContextReference replyEditContextReference = _FdiServiceClient.EndCreateEditContext(asyncResult);
             _DownloadOperation = _FdiServiceClient.BeginDownload(_InstanceId, replyEditContextReference, (result) =>
@@ -86,11 +86,11 @@ namespace BRADETO.Bo.DTMBO.Jobs
                 }, null);
         }
 
-        private void OnHandleUpDownlaodDialogRequest(Guid transactionId, DialogRequest dialogRequest)
+        private void OnHandleUpDownloadDialogRequest(Guid transactionId, DialogRequest dialogRequest)
         {
-            _Log.Info("JobDownloadParameters:: OnHandleUpDownlaodDialogRequest (+) OnHandleUpDownlaodDialogRequest");
+            _Log.Info("JobDownloadParameters:: OnHandleUpDownloadDialogRequest (+) OnHandleUpDownloadDialogRequest");
 
-            Action<DialogResponse> sendDilogResponse = (dialogResponse) =>
+            Action<DialogResponse> sendDialogResponse = (dialogResponse) =>
             {
                 _FdiServiceClient.SendUpDownloadDialogResponse(_InstanceId, transactionId, dialogResponse);
             };
@@ -109,7 +109,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
                         {
                             Message = dialogRequest.Message
                         };
-                        sendDilogResponse(DialogResponse.Ok);
+                        sendDialogResponse(DialogResponse.Ok);
                         // Application must display download/upload progress status in a progress dialog.
                         if (_ProgressCallBack != null)
                         {
@@ -124,7 +124,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
                         {
                             _AbortCallBack(new AbortMessage(dialogRequest.Details));
                         }
-                        sendDilogResponse(DialogResponse.Cancel);
+                        sendDialogResponse(DialogResponse.Cancel);
                         break;
 
                     case DialogRequestType.Warning:
@@ -132,7 +132,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
                         string warningDetails = dialogRequest.IsLogMessage ? dialogRequest.Message : dialogRequest.Details;
                         string warning = string.Format(CultureInfo.InvariantCulture, "Warning : {0}", warningDetails);
                         FailedParameterList(warning);
-                        sendDilogResponse(DialogResponse.Ok);
+                        sendDialogResponse(DialogResponse.Ok);
                         break;
 
                     case DialogRequestType.Error:
@@ -140,13 +140,13 @@ namespace BRADETO.Bo.DTMBO.Jobs
                         string errorDetails = dialogRequest.IsLogMessage ? dialogRequest.Message : dialogRequest.Details;
                         string errors = string.Format(CultureInfo.InvariantCulture, "Error : {0}", errorDetails);
                         FailedParameterList(errors);
-                        sendDilogResponse(DialogResponse.Ok);
+                        sendDialogResponse(DialogResponse.Ok);
                         _IsDownloadFailed = true;
                         break;
 
                     case DialogRequestType.Question:
                         // Always say no when questioned during download
-                        sendDilogResponse(DialogResponse.No);
+                        sendDialogResponse(DialogResponse.No);
                         break;
 
                     case DialogRequestType.LogInformation:
@@ -154,32 +154,32 @@ namespace BRADETO.Bo.DTMBO.Jobs
                         {
                             string info = string.Format(CultureInfo.InvariantCulture, "Info : {0}", dialogRequest.Message);
                             FailedParameterList(info);
-                            sendDilogResponse(DialogResponse.Ok);
+                            sendDialogResponse(DialogResponse.Ok);
                             return;
                         }
-                        sendDilogResponse(DialogResponse.Ok);
+                        sendDialogResponse(DialogResponse.Ok);
                         break;
 
                     default:
-                        sendDilogResponse(DialogResponse.Ok);
+                        sendDialogResponse(DialogResponse.Ok);
                         break;
                 }
             }
             catch (AsyncOperationCancelledException ex)
             {
-                _Log.Exception("JobDownloadParameters:: OnHandleUpDownlaodDialogRequest: Failed to DialogType Identification of dialogRequest. {ex.Message}", ex);
+                _Log.Exception("JobDownloadParameters:: OnHandleUpDownloadDialogRequest: Failed to DialogType Identification of dialogRequest. {ex.Message}", ex);
                 FailedParameterList(ex.Message);
                 // ABORT THE OPERATION AND RETURN NON-ZERO VALUE IN EndDownload method
                 _FdiServiceClient.Cancel(_InstanceId, _DownloadOperation);
-                sendDilogResponse(DialogResponse.Cancel);
+                sendDialogResponse(DialogResponse.Cancel);
             }
             catch (Exception ex)
             {
                 _Log.Exception("JobDownloadParameters:: Failed to DialogType Identification of dialogRequest. {ex.Message}", ex);
                 FailedParameterList(ex.Message);
-                sendDilogResponse(DialogResponse.Cancel);
+                sendDialogResponse(DialogResponse.Cancel);
             }
-            _Log.Info("JobDownloadParameters:: OnHandleUpDownlaodDialogRequest (-) OnHandleUpDownlaodDialogRequest");
+            _Log.Info("JobDownloadParameters:: OnHandleUpDownloadDialogRequest (-) OnHandleUpDownloadDialogRequest");
         }
 
         private void FailedParameterList(string errorDetails)
@@ -193,7 +193,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
             {
                 if (_FdiServiceClient != null)
                 {
-                    _FdiServiceClient.OnHandleUpDownloadDialogRequest -= OnHandleUpDownlaodDialogRequest;
+                    _FdiServiceClient.OnHandleUpDownloadDialogRequest -= OnHandleUpDownloadDialogRequest;
                     _FdiServiceClient = null;
                 }
                 _Log = null;

@@ -23,11 +23,11 @@ namespace BRADETO.Bo.DTMBO.Jobs
         #endregion
 
         #region Constructors
-        public JobGetDeviceStatus(IJobManager jobManager, string instanceId, IFdiService deviceModel, ILogger logger)
+        public JobGetDeviceStatus(IJobManager jobManager, string instanceId, IFdiService fdiService, ILogger logger)
             : base(jobManager)
         {
             _InstanceId = instanceId;
-            _FdiService = deviceModel;
+            _FdiService = fdiService;
             _Log = logger;
         }
         #endregion

@@ -69,7 +69,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
             {
                 if (_DeviceModel.IsActionInProgress)
                 {
-                    ((AsyncOperation<object>)_AsyncResult).Complete(dtmVariables);
+                    _AsyncResult.Complete(dtmVariables);
                     return;
                 }
 
@@ -105,7 +105,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
 
                 if (readspecifiers.Count == 0)
                 {
-                    ((AsyncOperation<object>)_AsyncResult).Complete(dtmVariables);
+                    _AsyncResult.Complete(dtmVariables);
                     return;
                 }
 
@@ -113,14 +113,13 @@ namespace BRADETO.Bo.DTMBO.Jobs
                 {
                     //---Offline parameters are available and hence send the read specifier to the device.
 
-                    IAsyncResult AsyncResult;
-                    AsyncResult = _ServiceClientProxy.BeginRead(_InstanceId, EditContextReference.OfflineParameters, readspecifiers, false, 1000u, (result1) =>
+                    _ServiceClientProxy.BeginRead(_InstanceId, EditContextReference.OfflineParameters, readspecifiers, false, 1000u, (result) =>
                     {
                         try
                         {
                             //----process the read result
                             var parameters = new List<FdiParameter>();
-                            var readResult = _ServiceClientProxy.EndRead(result1);
+                            var readResult = _ServiceClientProxy.EndRead(result);
                             if (readResult != null && readResult.Count > 0)
                             {
                                 int i = 0;
@@ -301,7 +300,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
                                             dtmVariables.DtmVariable.Add(dtmVar);
                                         }
                                     }
-                                    ((AsyncOperation<object>)_AsyncResult).Complete(dtmVariables);
+                                    _AsyncResult.Complete(dtmVariables);
                                 });
                                 //---Invoke the process Asychronyously
                                 processor.BeginInvoke(processed =>
@@ -313,19 +312,19 @@ namespace BRADETO.Bo.DTMBO.Jobs
                                     catch (Exception e3)
                                     {
                                         _Logger.Info($"JobGetParameters::Execute:Failed to get Parameters, exception occured {e3}");
-                                        ((AsyncOperation<object>)_AsyncResult).Complete(dtmVariables);
+                                        _AsyncResult.Complete(dtmVariables);
                                     }
                                 }, null);
                             }
                             else
                             {
-                                ((AsyncOperation<object>)_AsyncResult).Complete(dtmVariables);
+                                _AsyncResult.Complete(dtmVariables);
                             }
                         }
                         catch (Exception e2)
                         {
                             _Logger.Info($"JobGetParameters::Execute:Failed to get Parameters, exception occured {e2}");
-                            ((AsyncOperation<object>)_AsyncResult).Complete(dtmVariables);
+                            _AsyncResult.Complete(dtmVariables);
                         }
                     }, null);
                 }
@@ -333,7 +332,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
             catch (Exception ex)
             {
                 _Logger.Info($"JobGetParameters::Execute:Failed to get Parameters, exception occured {ex}");
-                ((AsyncOperation<object>)_AsyncResult).Complete(dtmVariables);
+                _AsyncResult.Complete(dtmVariables);
             }
         }
         #endregion Public Functions
@@ -449,7 +448,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
                 return enumItems;
             }
             DispatcherFrame dispatcherFrame = new DispatcherFrame();
-            var AsyncResult = _ServiceClientProxy.BeginRead(_InstanceId, edit, attributesToRead, true, 1000u, (asyncCallback) =>
+            _ServiceClientProxy.BeginRead(_InstanceId, edit, attributesToRead, true, 1000u, (asyncCallback) =>
             {
                 uDTMList<ReadResult> result = _ServiceClientProxy.EndRead(asyncCallback);
 
@@ -466,10 +465,10 @@ namespace BRADETO.Bo.DTMBO.Jobs
                                 _Logger.Error("JobGetParameters :: GetEnumeratorItems: item is null.");
                                 continue;
                             }
-                            if (item is EnumValue al)
+                            if (item is EnumValue enumValue)
                             {
-                                var text = al.Value.Label;
-                                enumItems.Add(Convert.ToUInt32(al.Value.Index), text.Text);
+                                var text = enumValue.Value.Label;
+                                enumItems.Add(Convert.ToUInt32(enumValue.Value.Index), text.Text);
                             }
                         }
                     }

@@ -67,72 +67,72 @@ namespace BRADETO.Bo.DTMBO.Jobs
 
         protected override void Execute()
         {
-            OnlineCompareResult onlinecompareresult = new OnlineCompareResult();
+            OnlineCompareResult onlineCompareResult = new OnlineCompareResult();
             
 
             if (_FdiService == null)
             {
-                _AsyncResult.Complete(onlinecompareresult);
+                _AsyncResult.Complete(onlineCompareResult);
                 return;
             }
 
 
             if (_DeviceModel.DeviceInfo != CommunicationStatus.Online)
             {
-                FdtCommunicationError communicationerror = new FdtCommunicationError();
-                communicationerror.CommunicationErrorAttr = CommunicationErrorsEnum.IncorrectParameters;
-                communicationerror.Tag = "Failed to read dtm instance data set.";
+                FdtCommunicationError communicationError = new FdtCommunicationError();
+                communicationError.CommunicationErrorAttr = CommunicationErrorsEnum.IncorrectParameters;
+                communicationError.Tag = "Failed to read dtm instance data set.";
 
-                onlinecompareresult.CommunicationError = communicationerror;
-                onlinecompareresult.CompareResult = null;
-                _AsyncResult.Complete(onlinecompareresult);
+                onlineCompareResult.CommunicationError = communicationError;
+                onlineCompareResult.CompareResult = null;
+                _AsyncResult.Complete(onlineCompareResult);
                 return;
 
             }
             else
             {
-                onlinecompareresult.CompareResult = new CompareResult() { StatusInformation = new StatusInformation() { EnumeratorEntries = new List<EnumeratorEntry>() } };
+                onlineCompareResult.CompareResult = new CompareResult() { StatusInformation = new StatusInformation() { EnumeratorEntries = new List<EnumeratorEntry>() } };
 
                 List<InstanceDataParameter> offlineParameters = GetParameterCollection(EditContextReference.OfflineParameters);
                 if (offlineParameters == null || offlineParameters.Count <= 0)
                 {
                     _Log.Error("JobOnlineCompare::OnlineCompare: No instance parameters found to compare the data.");
-                    onlinecompareresult.CompareResult = new CompareResult() { StatusFlag = CompareStatusFlag.ValuesEqual };
-                    _AsyncResult.Complete(onlinecompareresult);
+                    onlineCompareResult.CompareResult = new CompareResult() { StatusFlag = CompareStatusFlag.ValuesEqual };
+                    _AsyncResult.Complete(onlineCompareResult);
                     return;
                 }
                 List<InstanceDataParameter> onlineParameters = GetParameterCollection(EditContextReference.OnlineParameters);
 
                 if (onlineParameters == null || onlineParameters.Count <= 0)
                 {
-                    FdtCommunicationError communicationerror = new FdtCommunicationError();
-                    communicationerror.CommunicationErrorAttr = CommunicationErrorsEnum.IncorrectParameters;
-                    communicationerror.Tag = "Failed to read dtm instance data set.";
+                    FdtCommunicationError communicationError = new FdtCommunicationError();
+                    communicationError.CommunicationErrorAttr = CommunicationErrorsEnum.IncorrectParameters;
+                    communicationError.Tag = "Failed to read dtm instance data set.";
 
-                    onlinecompareresult.CommunicationError = communicationerror;
-                    onlinecompareresult.CompareResult = null;
-                    _AsyncResult.Complete(onlinecompareresult);
+                    onlineCompareResult.CommunicationError = communicationError;
+                    onlineCompareResult.CompareResult = null;
+                    _AsyncResult.Complete(onlineCompareResult);
                     return;
                     
                 }
                 foreach (InstanceDataParameter deviceParameter in onlineParameters)
                 {
-                    if ((int)(deviceParameter.Value as ReadResult).StatusCode == int.MinValue)
+                    if ((deviceParameter.Value as ReadResult).StatusCode == StatusCode.Bad)
                     {
-                        FdtCommunicationError communicationerror = new FdtCommunicationError();
-                        communicationerror.CommunicationErrorAttr = CommunicationErrorsEnum.IncorrectParameters;
-                        communicationerror.Tag = "Failed to read dtm instance data set.";
+                        FdtCommunicationError communicationError = new FdtCommunicationError();
+                        communicationError.CommunicationErrorAttr = CommunicationErrorsEnum.IncorrectParameters;
+                        communicationError.Tag = "Failed to read dtm instance data set.";
 
-                        onlinecompareresult.CommunicationError = communicationerror;
-                        onlinecompareresult.CompareResult = null;
-                        _AsyncResult.Complete(onlinecompareresult);
+                        onlineCompareResult.CommunicationError = communicationError;
+                        onlineCompareResult.CompareResult = null;
+                        _AsyncResult.Complete(onlineCompareResult);
                         return;
                     }
 
                 }
 
                 uint index = 0;
-                bool comparerresult = true;
+                bool valuesEqual = true;
                 foreach (InstanceDataParameter instanceParameter in offlineParameters)
                 {
                     if (instanceParameter == null)
@@ -145,11 +145,11 @@ namespace BRADETO.Bo.DTMBO.Jobs
                     {
                         continue;
                     }
-                    string deviceValue = (variable.Value != null && variable.Value != null && (variable.Value as ReadResult).Value != null && (variable.Value as ReadResult).Value.Value != null) !=  true  ? string.Empty : ((variable.Value as ReadResult).Value.Value).ToString();
-                    string dtmValue = (instanceParameter.Value != null && instanceParameter.Value != null && (instanceParameter.Value as ReadResult).Value != null && (instanceParameter.Value as ReadResult).Value.Value != null) != true ? string.Empty : ((instanceParameter.Value as ReadResult).Value.Value).ToString();
+                    string deviceValue = (variable.Value != null && (variable.Value as ReadResult).Value != null && (variable.Value as ReadResult).Value.Value != null) !=  true  ? string.Empty : ((variable.Value as ReadResult).Value.Value).ToString();
+                    string dtmValue = (instanceParameter.Value != null && (instanceParameter.Value as ReadResult).Value != null && (instanceParameter.Value as ReadResult).Value.Value != null) != true ? string.Empty : ((instanceParameter.Value as ReadResult).Value.Value).ToString();
                     if (!deviceValue.Equals(dtmValue))
                     {
-                        comparerresult = false;
+                        valuesEqual = false;
                         string valueDescriptors = "Dtm value = " + dtmValue + ", Device value = " + deviceValue;
 
                         EnumeratorEntry enumeratorEntry = new EnumeratorEntry()
@@ -160,17 +160,17 @@ namespace BRADETO.Bo.DTMBO.Jobs
                         };
 
 
-                        onlinecompareresult.CompareResult.StatusInformation.EnumeratorEntries.Add(enumeratorEntry);
+                        onlineCompareResult.CompareResult.StatusInformation.EnumeratorEntries.Add(enumeratorEntry);
                         index++;
                      
                     }
 
                 }
 
-                if (comparerresult)
+                if (valuesEqual)
                 {
-                    onlinecompareresult.CompareResult.StatusFlag = CompareStatusFlag.ValuesEqual;
-                    onlinecompareresult.CompareResult.StatusInformation = null;
+                    onlineCompareResult.CompareResult.StatusFlag = CompareStatusFlag.ValuesEqual;
+                    onlineCompareResult.CompareResult.StatusInformation = null;
                     _Log.Debug("JobOnlineCompare::Compare: Values are equal");
                 }
                 else
@@ -180,7 +180,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
                     
                 }
 
-                _AsyncResult.Complete(onlinecompareresult);
+                _AsyncResult.Complete(onlineCompareResult);
 
 
             }
@@ -251,14 +251,14 @@ namespace BRADETO.Bo.DTMBO.Jobs
 
                 if (readRequests.Count > 0)
                 {
-                    IAsyncResult ar = _FdiService.BeginRead(_InstanceId, editContextRef, readRequests, false, 1000, (result1) =>
+                    _FdiService.BeginRead(_InstanceId, editContextRef, readRequests, false, 1000, (result) =>
                     {
                         try
                         {
                             uDTMList<ReadResult> readResult = null;
 
                            
-                                readResult = _FdiService.EndRead(result1);
+                                readResult = _FdiService.EndRead(result);
                             if (readResult != null && readResult.Count > 0)
                             {
                                 int index = 0;
@@ -270,11 +270,11 @@ namespace BRADETO.Bo.DTMBO.Jobs
                                         continue;
                                     }
 
-                                    InstanceDataParameter idp = new InstanceDataParameter();
+                                    InstanceDataParameter parameter = new InstanceDataParameter();
 
-                                    idp.Name = request.Node.NodePath;
-                                    idp.Value = readResult[index];
-                                    parameters.Add(idp);
+                                    parameter.Name = request.Node.NodePath;
+                                    parameter.Value = readResult[index];
+                                    parameters.Add(parameter);
 
                                     index++;
                                 }
@@ -322,14 +322,14 @@ namespace BRADETO.Bo.DTMBO.Jobs
 
             }
 
-            foreach (ReadResult readspecifier in readResult)
+            foreach (ReadResult result in readResult)
             {
-                if (readspecifier.StatusCode != StatusCode.Ok || readspecifier.Value == null || !(readspecifier.Value is StringValue) || readspecifier.Value.Value == null)
+                if (result.StatusCode != StatusCode.Ok || result.Value == null || !(result.Value is StringValue) || result.Value.Value == null)
                 {
                     continue;
                 }
 
-                UidLayoutInformation information = Serializer<UidLayoutInformation>.Deserialize(readspecifier.Value.Value.ToString());
+                UidLayoutInformation information = Serializer<UidLayoutInformation>.Deserialize(result.Value.Value.ToString());
                 if (information == null)
                 {
                     continue;
@@ -342,16 +342,16 @@ namespace BRADETO.Bo.DTMBO.Jobs
                     if (menu != null && menu.ItemList != null)
                     {
 
-                        foreach (var Item in menu.ItemList)
+                        foreach (var item in menu.ItemList)
                         {
-                            if (Item != null && Item is ParameterT && !(Item as ParameterT).Class.ToString().Contains(ParameterClassT.DYNAMIC.ToString()))
+                            if (item != null && item is ParameterT && !(item as ParameterT).Class.ToString().Contains(ParameterClassT.DYNAMIC.ToString()))
                             {
-                                _OfflineParameters.Add((Item as ParameterT).NodePath);
+                                _OfflineParameters.Add((item as ParameterT).NodePath);
                                 continue;
                             }
-                            else if (Item != null && Item is MenuReferenceT)
+                            else if (item != null && item is MenuReferenceT)
                             {
-                                readspecifiersList.Add(new ReadSpecifier(new NodeSpecifier((Item as MenuReferenceT).NodePath, useOnline), AttributeType.Value));
+                                readspecifiersList.Add(new ReadSpecifier(new NodeSpecifier((item as MenuReferenceT).NodePath, useOnline), AttributeType.Value));
                             }
                         }
                     }

@@ -73,7 +73,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
 
             if (!Directory.Exists(Path.Combine(dtmDirPath, "AppData", "Report")))
             {
-                (_AsyncResult as AsyncOperation<object>).Complete(documentVariables);
+                _AsyncResult.Complete(documentVariables);
                 return;
             }
 
@@ -100,7 +100,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
                     if (print == null || print.PrintGroup == null)
                     {
                         _Logger.Error(string.Format("JobPrintParameters:Execute:Unable to find the print definition for function ID {0}", _FuncCallId.ToString()));
-                        (_AsyncResult as AsyncOperation<object>).Complete(null);
+                        _AsyncResult.Complete(null);
                         return;
                     }
 
@@ -123,7 +123,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
                     if (printItemcount == 0)
                     {
                         _Logger.Error(string.Format("JobPrintParameters:Execute:No Print Items available in the Print {0}", _FuncCallId.ToString()));
-                        (_AsyncResult as AsyncOperation<object>).Complete(null);
+                        _AsyncResult.Complete(null);
                         return;
                     }
                     documentVariables.ChildDocumentVariables = new List<DocumentVariables>();
@@ -152,26 +152,26 @@ namespace BRADETO.Bo.DTMBO.Jobs
                                 continue;
                             }
 
-                            EditContextReference editContexRef = _OperationMode == OperationMode.Offline ?
+                            EditContextReference editContextRef = _OperationMode == OperationMode.Offline ?
                                                                  EditContextReference.OfflineParameters : EditContextReference.OnlineParameters;
 
-                            ReadParameterValue(printItem.Name, documentVariable, editContexRef, ref numOfItems, ref printItemcount);
+                            ReadParameterValue(printItem.Name, documentVariable, editContextRef, ref numOfItems, ref printItemcount);
 
                             childDocumentVariables.DocumentVariable.Add(documentVariable);
                         }
                         documentVariables.ChildDocumentVariables.Add(childDocumentVariables);
                     }
 
-                    (_AsyncResult as AsyncOperation<object>).Complete(documentVariables);
+                    _AsyncResult.Complete(documentVariables);
                 }
                 else
                 {
-                    (_AsyncResult as AsyncOperation<object>).Complete(documentVariables);
+                    _AsyncResult.Complete(documentVariables);
                 }
             }
             else
             {
-                (_AsyncResult as AsyncOperation<object>).Complete(documentVariables);
+                _AsyncResult.Complete(documentVariables);
             }
         }
 
@@ -179,13 +179,13 @@ namespace BRADETO.Bo.DTMBO.Jobs
 
         #region ReadParameter
 
-        private void ReadParameterValue(string name, DocumentVariable documentVariable, EditContextReference editContexRef, ref int numOfItems, ref int printItemcount)
+        private void ReadParameterValue(string name, DocumentVariable documentVariable, EditContextReference editContextRef, ref int numOfItems, ref int printItemcount)
         {
             int numOfItem = numOfItems;
 
             int numOfPrintItems = printItemcount;
 
-            bool isOnline = _OperationMode == OperationMode.Offline ? false : true;
+            bool isOnline = _OperationMode != OperationMode.Offline;
 
             uDTMList<ReadSpecifier> specifierCollection = new uDTMList<ReadSpecifier>();
 
@@ -193,7 +193,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
 
             var frame = new DispatcherFrame();
 
-            var serviceResult = _ServiceClientProxy.BeginRead(_InstanceId, editContexRef, specifierCollection, true, 0, (AsyncCallback)
+            var serviceResult = _ServiceClientProxy.BeginRead(_InstanceId, editContextRef, specifierCollection, true, 0,
             delegate(IAsyncResult result)
             {
                 FdiResponse readResult = new FdiResponse()
@@ -213,10 +213,10 @@ namespace BRADETO.Bo.DTMBO.Jobs
 
                     _ProgressCallback.Invoke(new ProgressInfo(progress));
 
-                    var asynResult = result as AsyncOperation;
-                    if (asynResult != null)
+                    var asyncOperation = result as AsyncOperation;
+                    if (asyncOperation != null)
                     {
-                        asynResult.ThrowIfCancellationRequested();
+                        asyncOperation.ThrowIfCancellationRequested();
                     }
 
                     readResult.ResponseData = _ServiceClientProxy.EndRead(result);
@@ -237,14 +237,14 @@ namespace BRADETO.Bo.DTMBO.Jobs
                         return;
                     }
 
-                    ReadResult status = readList.Find(R => R.StatusCode == 0x80000000u);
+                    ReadResult status = readList.Find(R => R.StatusCode == StatusCode.Bad);
 
                     documentVariable.StatusFlag = status == null ? StatusFlag.StatusFalse : StatusFlag.ErrorString;
                     documentVariable.Name = string.Empty;
-                    ReadParameterLabel(name, editContexRef, documentVariable, isOnline);
+                    ReadParameterLabel(name, editContextRef, documentVariable, isOnline);
 
                     documentVariable.Descriptor = string.Empty;
-                    ReadParameterDecription(name, editContexRef, documentVariable, isOnline);
+                    ReadParameterDescription(name, editContextRef, documentVariable, isOnline);
 
                     documentVariable.Display = string.Empty;
                     if (readList[0].Value != null)
@@ -252,11 +252,11 @@ namespace BRADETO.Bo.DTMBO.Jobs
                         documentVariable.Display = (readList[0].Value.Value).ToString();
                     }
 
-                    ReadParameterEnumeration(name, editContexRef, documentVariable, documentVariable.Display, isOnline);
+                    ReadParameterEnumeration(name, editContextRef, documentVariable, documentVariable.Display, isOnline);
 
-                    ReadParameterRange(name, editContexRef, documentVariable, isOnline);
+                    ReadParameterRange(name, editContextRef, documentVariable, isOnline);
 
-                    ReadParameterUnit(name, editContexRef, documentVariable, isOnline);
+                    ReadParameterUnit(name, editContextRef, documentVariable, isOnline);
 
                     frame.Continue = false;
                 }
@@ -281,12 +281,12 @@ namespace BRADETO.Bo.DTMBO.Jobs
             printItemcount = numOfPrintItems;
         }
 
-        private void ReadParameterUnit(string name, EditContextReference editContexRef, DocumentVariable documentVariable, bool isOnline)
+        private void ReadParameterUnit(string name, EditContextReference editContextRef, DocumentVariable documentVariable, bool isOnline)
         {
             uDTMList<ReadSpecifier> specifierCollection = new uDTMList<ReadSpecifier>();
             specifierCollection.Add(new ReadSpecifier(new NodeSpecifier(name, isOnline), AttributeType.Unit));
 
-            var serviceResult = _ServiceClientProxy.BeginRead(_InstanceId, editContexRef, specifierCollection, true, 0, (AsyncCallback)
+            _ServiceClientProxy.BeginRead(_InstanceId, editContextRef, specifierCollection, true, 0,
             delegate(IAsyncResult result)
             {
                 FdiResponse readResult = new FdiResponse()
@@ -298,10 +298,10 @@ namespace BRADETO.Bo.DTMBO.Jobs
 
                 try
                 {
-                    var asynResult = result as AsyncOperation;
-                    if (asynResult != null)
+                    var asyncOperation = result as AsyncOperation;
+                    if (asyncOperation != null)
                     {
-                        asynResult.ThrowIfCancellationRequested();
+                        asyncOperation.ThrowIfCancellationRequested();
                     }
 
                     readResult.ResponseData = _ServiceClientProxy.EndRead(result);
@@ -337,12 +337,12 @@ namespace BRADETO.Bo.DTMBO.Jobs
             }, null);
         }
 
-        private void ReadParameterEnumeration(string name, EditContextReference editContexRef, DocumentVariable documentVariable, string display, bool isOnline)
+        private void ReadParameterEnumeration(string name, EditContextReference editContextRef, DocumentVariable documentVariable, string display, bool isOnline)
         {
             uDTMList<ReadSpecifier> specifierCollection = new uDTMList<ReadSpecifier>();
             specifierCollection.Add(new ReadSpecifier(new NodeSpecifier(name, isOnline), AttributeType.EnumeratorList));
 
-            var serviceResult = _ServiceClientProxy.BeginRead(_InstanceId, editContexRef, specifierCollection, true, 0, (AsyncCallback)
+            _ServiceClientProxy.BeginRead(_InstanceId, editContextRef, specifierCollection, true, 0,
             delegate(IAsyncResult result)
             {
                 FdiResponse readResult = new FdiResponse()
@@ -353,10 +353,10 @@ namespace BRADETO.Bo.DTMBO.Jobs
                 };
                 try
                 {
-                    var asynResult = result as AsyncOperation;
-                    if (asynResult != null)
+                    var asyncOperation = result as AsyncOperation;
+                    if (asyncOperation != null)
                     {
-                        asynResult.ThrowIfCancellationRequested();
+                        asyncOperation.ThrowIfCancellationRequested();
                     }
 
                     readResult.ResponseData = _ServiceClientProxy.EndRead(result);
@@ -395,12 +395,12 @@ namespace BRADETO.Bo.DTMBO.Jobs
             }, null);
         }
 
-        private void ReadParameterDecription(string name, EditContextReference editContexRef, DocumentVariable documentVariable, bool isOnline)
+        private void ReadParameterDescription(string name, EditContextReference editContextRef, DocumentVariable documentVariable, bool isOnline)
         {
             uDTMList<ReadSpecifier> specifierCollection = new uDTMList<ReadSpecifier>();
             specifierCollection.Add(new ReadSpecifier(new NodeSpecifier(name, isOnline), AttributeType.Description));
 
-            var serviceResult = _ServiceClientProxy.BeginRead(_InstanceId, editContexRef, specifierCollection, true, 0, (AsyncCallback)
+            _ServiceClientProxy.BeginRead(_InstanceId, editContextRef, specifierCollection, true, 0,
             delegate(IAsyncResult result)
             {
                 FdiResponse readResult = new FdiResponse()
@@ -411,10 +411,10 @@ namespace BRADETO.Bo.DTMBO.Jobs
                 };
                 try
                 {
-                    var asynResult = result as AsyncOperation;
-                    if (asynResult != null)
+                    var asyncOperation = result as AsyncOperation;
+                    if (asyncOperation != null)
                     {
-                        asynResult.ThrowIfCancellationRequested();
+                        asyncOperation.ThrowIfCancellationRequested();
                     }
 
                     readResult.ResponseData = _ServiceClientProxy.EndRead(result);
@@ -437,12 +437,12 @@ namespace BRADETO.Bo.DTMBO.Jobs
             }, null);
         }
 
-        private void ReadParameterLabel(string name, EditContextReference editContexRef, DocumentVariable documentVariable, bool isOnline)
+        private void ReadParameterLabel(string name, EditContextReference editContextRef, DocumentVariable documentVariable, bool isOnline)
         {
             uDTMList<ReadSpecifier> specifierCollection = new uDTMList<ReadSpecifier>();
             specifierCollection.Add(new ReadSpecifier(new NodeSpecifier(name, isOnline), AttributeType.Label));
 
-            var serviceResult = _ServiceClientProxy.BeginRead(_InstanceId, editContexRef, specifierCollection, true, 0, (AsyncCallback)
+            _ServiceClientProxy.BeginRead(_InstanceId, editContextRef, specifierCollection, true, 0,
             delegate(IAsyncResult result)
             {
                 FdiResponse readResult = new FdiResponse()
@@ -453,10 +453,10 @@ namespace BRADETO.Bo.DTMBO.Jobs
                 };
                 try
                 {
-                    var asynResult = result as AsyncOperation;
-                    if (asynResult != null)
+                    var asyncOperation = result as AsyncOperation;
+                    if (asyncOperation != null)
                     {
-                        asynResult.ThrowIfCancellationRequested();
+                        asyncOperation.ThrowIfCancellationRequested();
                     }
 
                     readResult.ResponseData = _ServiceClientProxy.EndRead(result);
@@ -479,12 +479,12 @@ namespace BRADETO.Bo.DTMBO.Jobs
             }, null);
         }
 
-        private void ReadParameterRange(string name, EditContextReference editContexRef, DocumentVariable documentVariable, bool isOnline)
+        private void ReadParameterRange(string name, EditContextReference editContextRef, DocumentVariable documentVariable, bool isOnline)
         {
             uDTMList<ReadSpecifier> specifierCollection = new uDTMList<ReadSpecifier>();
             specifierCollection.Add(new ReadSpecifier(new NodeSpecifier(name, isOnline), AttributeType.RangeValues));
 
-            var serviceResult = _ServiceClientProxy.BeginRead(_InstanceId, editContexRef, specifierCollection, true, 0, (AsyncCallback)
+            _ServiceClientProxy.BeginRead(_InstanceId, editContextRef, specifierCollection, true, 0,
             delegate(IAsyncResult result)
             {
                 FdiResponse readResult = new FdiResponse()
@@ -496,10 +496,10 @@ namespace BRADETO.Bo.DTMBO.Jobs
 
                 try
                 {
-                    var asynResult = result as AsyncOperation;
-                    if (asynResult != null)
+                    var asyncOperation = result as AsyncOperation;
+                    if (asyncOperation != null)
                     {
-                        asynResult.ThrowIfCancellationRequested();
+                        asyncOperation.ThrowIfCancellationRequested();
                     }
 
                     readResult.ResponseData = _ServiceClientProxy.EndRead(result);
@@ -533,8 +533,8 @@ namespace BRADETO.Bo.DTMBO.Jobs
 
                     Range range = new Range()
                     {
-                        LowerRange = upperRange,
-                        UpperRange = lowerRange
+                        LowerRange = lowerRange,
+                        UpperRange = upperRange
                     };
 
                     documentVariable.Ranges.Range = new List<Range>();

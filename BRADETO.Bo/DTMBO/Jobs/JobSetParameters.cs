@@ -46,13 +46,13 @@ namespace BRADETO.Bo.DTMBO.Jobs
             if (_DtmVariables == null)
             {
                 _Logger.Error("JobSetParameters::SetDtmVariables:Failed to load DtmVariables.DtmVariables object is NULL.");
-                (_AsyncResult as AsyncOperation<object>).Complete(false);
+                _AsyncResult.Complete(false);
                 return;
             }
 
             if (_DeviceModel.IsActionInProgress)
             {
-                (_AsyncResult as AsyncOperation<object>).Complete(true);
+                _AsyncResult.Complete(true);
                 return;
             }
 
@@ -60,7 +60,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
             if (_DtmVariableCollection == null || _DtmVariableCollection.Count == 0)
             {
                 _Logger.Error("JobSetParameters::SetDtmVariables:No DtmVariable has been identified");
-                (_AsyncResult as AsyncOperation<object>).Complete(true);
+                _AsyncResult.Complete(true);
                 return;
             }
 
@@ -68,7 +68,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
             if (parameters == null || parameters.Count == 0)
             {
                 _Logger.Error("JobSetParameters::SetDtmVariables:None of the DtmVariables has converted to Write Specifiers.");
-                (_AsyncResult as AsyncOperation<object>).Complete(true);
+                _AsyncResult.Complete(true);
                 return;
             }
 
@@ -87,10 +87,10 @@ namespace BRADETO.Bo.DTMBO.Jobs
                         {
                             try
                             {
-                                uDTMList<WriteResult> dmsGetParametersResult = _FdiServiceClientProxy.EndWrite(callBack);
-                                if (dmsGetParametersResult == null)
+                                uDTMList<WriteResult> writeResult = _FdiServiceClientProxy.EndWrite(callBack);
+                                if (writeResult == null)
                                 {
-                                    _Logger.Error("JobSetParameters::SetDtmVariables: dmsGetParametersResult is NULL.");
+                                    _Logger.Error("JobSetParameters::SetDtmVariables: writeResult is NULL.");
                                 }
                                 ExitLock(node);
                             }
@@ -107,14 +107,14 @@ namespace BRADETO.Bo.DTMBO.Jobs
                         if (locked)
                             ExitLock(node);
                         else
-                            (_AsyncResult as AsyncOperation<object>).Complete(true);
+                            _AsyncResult.Complete(true);
                     }
                 }), null);
             }
             catch (Exception ex)
             {
                 _Logger.Exception("JobSetParameters::SetDtmVariables: Failed to load dmsGetParameters {ex.Message}", ex);
-                (_AsyncResult as AsyncOperation<object>).Complete(true);
+                _AsyncResult.Complete(true);
             }
         }
 
@@ -134,26 +134,26 @@ namespace BRADETO.Bo.DTMBO.Jobs
                     }
                     finally
                     {
-                        (_AsyncResult as AsyncOperation<object>).Complete(true);
+                        _AsyncResult.Complete(true);
                     }
                 }), null);
             }
             catch (Exception ex)
             {
                 _Logger.Exception("JobSetParameters::ExitLock:Exception occured in BeginExitLock", ex);
-                (_AsyncResult as AsyncOperation<object>).Complete(true);
+                _AsyncResult.Complete(true);
             }
         }
 
-        private uDTMList<WriteSpecifier> ToFdiWriteSpecifier(List<DtmVariable> _DtmVariableCollection)
+        private uDTMList<WriteSpecifier> ToFdiWriteSpecifier(List<DtmVariable> dtmVariableCollection)
         {
             uDTMList<WriteSpecifier> retList = new uDTMList<WriteSpecifier>();
-            if (_DtmVariableCollection == null || !(_DtmVariableCollection.Count > 0))
+            if (dtmVariableCollection == null || !(dtmVariableCollection.Count > 0))
             {
                 _Logger.Error("JobSetParameters::ToFdiParameters: _DtmVariableCollection is NULL.");
                 return retList;
             }
-            foreach (DtmVariable dtmVariable in _DtmVariableCollection)
+            foreach (DtmVariable dtmVariable in dtmVariableCollection)
             {
                 if (dtmVariable != null && dtmVariable.Value != null && dtmVariable.Value.Variant != null)
                 {

@@ -46,23 +46,23 @@ namespace BRADETO.Bo.DTMBO.Jobs
             if (_FdiServiceClient == null)
             {
                 _Log.Error("JobUploadParameters:: Execute: _FdiServiceClient is null");
-                (_AsyncResult as AsyncOperation<object>).Complete(false);
+                _AsyncResult.Complete(false);
                 return;
             }
-            _FdiServiceClient.OnHandleUpDownloadDialogRequest += OnHandleUpDownlaodDialogRequest;
-            var outEditContextResult = _FdiServiceClient.BeginCreateEditContext(_InstanceId, EditContextReference.OnlineParameters, null, null);
-            var EditContextOfflineParameters = _FdiServiceClient.EndCreateEditContext(outEditContextResult);
+            _FdiServiceClient.OnHandleUpDownloadDialogRequest += OnHandleUpDownloadDialogRequest;
+            var asyncResult = _FdiServiceClient.BeginCreateEditContext(_InstanceId, EditContextReference.OnlineParameters, null, null);
+            var editContextReference = _FdiServiceClient.EndCreateEditContext(asyncResult);
 
             try
             {
-                _UploadOperation = _FdiServiceClient.BeginUpload(_InstanceId, EditContextOfflineParameters, new AsyncCallback((result) =>
+                _UploadOperation = _FdiServiceClient.BeginUpload(_InstanceId, editContextReference, new AsyncCallback((result) =>
                 {
                     try
                     {
                         UploadResult uploadResult = _FdiServiceClient.EndUpload(result);
                         if (uploadResult.ResultCode == StatusCode.GOOD && !_IsUploadFailed)
                         {
-                            (_AsyncResult as AsyncOperation<object>).Complete(true);
+                            _AsyncResult.Complete(true);
                         }
                         else
                         {
@@ -70,25 +70,25 @@ namespace BRADETO.Bo.DTMBO.Jobs
                             {
                                 _ErrorCallback(_ErrorString.ToString());
                             }
-                            (_AsyncResult as AsyncOperation<object>).Complete(false);
+                            _AsyncResult.Complete(false);
                         }
 
                     }
                     catch (Exception e)
                     {
                         _Log.Exception("JobUploadParameters:: Execute: Failed to upload result {e.Message}", e);
-                        (_AsyncResult as AsyncOperation<object>).Complete(false);
+                        _AsyncResult.Complete(false);
                     }
                 }), null);
             }
             catch (System.Exception e)
             {
                 _Log.Exception("JobUploadParameters:: Execute: Failed to upload result {e.Message}", e);
-                (_AsyncResult as AsyncOperation<object>).Complete(false);
+                _AsyncResult.Complete(false);
             }
         }
 
-        private void OnHandleUpDownlaodDialogRequest(Guid transactionId, DialogRequest dialogRequest)
+        private void OnHandleUpDownloadDialogRequest(Guid transactionId, DialogRequest dialogRequest)
         {
             Action<DialogResponse> sendDialogResponse = (dialogResponse) =>
             {
@@ -96,7 +96,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
             };
             try
             {
-                (_AsyncResult as AsyncOperation<object>).ThrowIfCancellationRequested();
+                _AsyncResult.ThrowIfCancellationRequested();
                 switch (dialogRequest.DialogType)
                 {
                     case DialogRequestType.DL_PROGRESS:
@@ -188,7 +188,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
             {
                 if (_FdiServiceClient != null)
                 {
-                    _FdiServiceClient.OnHandleUpDownloadDialogRequest -= OnHandleUpDownlaodDialogRequest;
+                    _FdiServiceClient.OnHandleUpDownloadDialogRequest -= OnHandleUpDownloadDialogRequest;
                     _FdiServiceClient = null;
                 }
                 _Log = null;
