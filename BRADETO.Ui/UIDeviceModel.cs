@@ -71,18 +71,18 @@ namespace BRADETO.Ui
 
         #region Public Method
 
-        public void AddDeviceRootMenuList(IEnumerable<EntryPoint> rootMenulist, string menu)
+        public void AddDeviceRootMenuList(IEnumerable<EntryPoint> rootMenuList, string menu)
         {
             _Log.Info("UIDeviceModel (+) AddDeviceRootMenuList");
             try
             {
-                if (rootMenulist == null)
+                if (rootMenuList == null)
                 {
                     _Log.Error("AddDeviceRootMenuList - return");
                     return;
                 }
 
-                foreach (EntryPoint rootMenu in rootMenulist.ToList())
+                foreach (EntryPoint rootMenu in rootMenuList.ToList())
                 {
                     if (rootMenu == null)
                     {
@@ -92,7 +92,7 @@ namespace BRADETO.Ui
                     // Skip the legacy root menu when dedicated online root menus exist
                     if (rootMenu.RootMenuPath.Equals("/Legacy_root_menu") || rootMenu.RootMenuPath.Equals("/root_menu"))
                     {
-                        IEnumerable<EntryPoint> onlineMenu = rootMenulist.Where(ep => ep.RootMenuPath.Equals("/process_variables_root_menu") ||
+                        IEnumerable<EntryPoint> onlineMenu = rootMenuList.Where(ep => ep.RootMenuPath.Equals("/process_variables_root_menu") ||
                         ep.RootMenuPath.Equals("/diagnostic_root_menu") || ep.RootMenuPath.Equals("/device_root_menu") ||
                         ep.RootMenuPath.Equals("/maintenance_root_menu"));
 
@@ -105,7 +105,7 @@ namespace BRADETO.Ui
                     // Skip the legacy offline root menu when an offline root menu exists
                     if (rootMenu.RootMenuPath.Equals("/Legacy_offline_root_menu"))
                     {
-                        IEnumerable<EntryPoint> offlineMenu = rootMenulist.Where(ep => ep.RootMenuPath.Equals("/offline_root_menu"));
+                        IEnumerable<EntryPoint> offlineMenu = rootMenuList.Where(ep => ep.RootMenuPath.Equals("/offline_root_menu"));
 
                         if (offlineMenu != null && offlineMenu.Count() > 0)
                         {
@@ -164,16 +164,16 @@ namespace BRADETO.Ui
         /// <summary>
         /// This method returns if the ep is Online
         /// </summary>
-        /// <param name="ePoint">EntryPoint root menu.</param>
+        /// <param name="entryPoint">EntryPoint root menu.</param>
         /// <returns>retVal.</returns>
-        private bool IsOnline(EntryPoint ePoint)
+        private bool IsOnline(EntryPoint entryPoint)
         {
-            if (ePoint == null)
+            if (entryPoint == null)
             {
                 return false;
             }
 
-            if (ePoint.RootMenuPath.Equals("/offline_root_menu") || ePoint.RootMenuPath.Equals("/Legacy_offline_root_menu"))
+            if (entryPoint.RootMenuPath.Equals("/offline_root_menu") || entryPoint.RootMenuPath.Equals("/Legacy_offline_root_menu"))
             {
                 return false;
             }
@@ -212,7 +212,7 @@ namespace BRADETO.Ui
                 {
                     if (_DeviceUiHost != null)
                     {
-                        _DeviceUiHost.NotifyCommunicationProgrss(true);
+                        _DeviceUiHost.NotifyCommunicationProgress(true);
                     }
 
                     if (_UiDmsHandler != null)
@@ -329,8 +329,8 @@ namespace BRADETO.Ui
                               {
                                   if (_DeviceUiHost != null && _DeviceUiHost.DataContext != null && _DeviceUiHost.DataContext is DeviceUiHostViewModelBase)
                                   {
-                                      DeviceUiHostViewModelBase vmbase = _DeviceUiHost.DataContext as DeviceUiHostViewModelBase;
-                                      if (!vmbase.IsActionInProgress)
+                                      DeviceUiHostViewModelBase viewModel = _DeviceUiHost.DataContext as DeviceUiHostViewModelBase;
+                                      if (!viewModel.IsActionInProgress)
                                       {
                                           (_DeviceUiHost.DataContext as DeviceUiHostViewModelBase).IsNotObserverMode = !val;
                                       }
@@ -530,13 +530,13 @@ namespace BRADETO.Ui
         /// </summary>
         public void Dispose()
         {
-            Disposable(true);
+            Dispose(true);
         }
 
-        private void Disposable(bool IsDisposable)
+        private void Dispose(bool isDisposable)
         {
 
-            if (IsDisposable)
+            if (isDisposable)
             {
                 if (_OnlineRootMenus != null)
                 {

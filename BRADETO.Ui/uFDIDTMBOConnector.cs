@@ -94,7 +94,7 @@ namespace BRADETO.Ui
 
         public void NotifyUI(string response)
         {
-            Action ConstructFdiResponse = () =>
+            Action constructFdiResponse = () =>
             {
                 if (_UIDeviceModel == null)
                 {
@@ -110,7 +110,7 @@ namespace BRADETO.Ui
                 }
             };
 
-            ConstructFdiResponse.BeginInvoke(null, null);
+            constructFdiResponse.BeginInvoke(null, null);
         }
 
         public void Notify(uDTM.Core.StatusBarEventTypes eventType, string eventArg)

@@ -61,7 +61,7 @@ namespace BRADETO.Ui.View
             _ViewModel.FdtStatusBarViewModel.UpdateDeviceStatus(deviceStatus);
         }
 
-        public void NotifyCommunicationProgrss(bool inProgress)
+        public void NotifyCommunicationProgress(bool inProgress)
         {
             Dispatcher.BeginInvoke(new Action(() =>
             {

@@ -97,13 +97,13 @@ namespace BRADETO.Ui.ViewModel
             : base(uiDmsHandler, packageInfo, dispatcher, rootMenuList, log)
         {
             this._DtmInfo = dtmInfo;
-            this._Resources = GetResourceManger(CultureInfo.GetCultureInfo((int)dtmInfo.LanguageID));
-            this._ApplyText = this._Resources.GetString(("Res_Apply"));
-            this._CloseText = this._Resources.GetString(("Res_Close"));
-            this._RevertText = this._Resources.GetString(("Res_Revert"));
-            this._CancelText = this._Resources.GetString(("Res_Cancel"));
-            this._IdentificationDescription = this._Resources.GetString(("Res_Description"));
-            this._IdentificationDeviceName = this._Resources.GetString(("Res_Device_Name"));
+            this._Resources = GetResourceManager(CultureInfo.GetCultureInfo((int)dtmInfo.LanguageID));
+            this._ApplyText = this._Resources.GetString("Res_Apply");
+            this._CloseText = this._Resources.GetString("Res_Close");
+            this._RevertText = this._Resources.GetString("Res_Revert");
+            this._CancelText = this._Resources.GetString("Res_Cancel");
+            this._IdentificationDescription = this._Resources.GetString("Res_Description");
+            this._IdentificationDeviceName = this._Resources.GetString("Res_Device_Name");
             this.MenuName = this._Resources.GetString("Res_Navigation_Menu");
             this.IdentificationHeader = new DeviceIdentificationHeaderViewModel();
             this.IdentificationHeader.DeviceName = "CYRIVO";
@@ -128,7 +128,7 @@ namespace BRADETO.Ui.ViewModel
             this.FdtStatusBarViewModel = new FdtStatusBarViewModel(this._DtmInfo,this._Resources,_Dispatcher, base.EditContextManager);
         }
 
-        private ResourceManager GetResourceManger(CultureInfo culture)
+        private ResourceManager GetResourceManager(CultureInfo culture)
         {
             if (culture.Name == "en-US")
             {
@@ -165,7 +165,7 @@ namespace BRADETO.Ui.ViewModel
             return new ResourceManager("BRADETO.Ui.Resources.Strings.Resources-EN", typeof(DeviceUiHostViewModel).Assembly);
         }
 
-        public ICommand RevertCommnad
+        public ICommand RevertCommand
         {
             get
             {
@@ -176,7 +176,7 @@ namespace BRADETO.Ui.ViewModel
                 return this._RevertCommand;
             }
         }
-        public ICommand ApplyCommnad
+        public ICommand ApplyCommand
         {
             get
             {

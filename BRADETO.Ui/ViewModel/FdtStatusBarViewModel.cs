@@ -122,8 +122,8 @@ namespace BRADETO.Ui.ViewModel
             get { return _User; }
             set
             {
-                string _useLevel = this.GetUserLevel(value);
-                _User = _Resources.GetString("Res_UserRole") + " : {" + _useLevel + "}";
+                string userLevel = this.GetUserLevel(value);
+                _User = _Resources.GetString("Res_UserRole") + " : {" + userLevel + "}";
                 this.OnPropertyChanged("User");
             }
         }

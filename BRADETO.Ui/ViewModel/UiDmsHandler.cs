@@ -39,8 +39,8 @@ namespace BRADETO.Ui.ViewModel
 
         public event HandleActionRequest HandleActionRequest
         {
-            add { _OnHandleActionRequest = (HandleActionRequest)System.Delegate.Combine(_OnHandleActionRequest, value); }
-            remove { _OnHandleActionRequest = (HandleActionRequest)System.Delegate.Remove(_OnHandleActionRequest, value); }
+            add { _OnHandleActionRequest += value; }
+            remove { _OnHandleActionRequest -= value; }
         }
 
         public IUDtmUIConnector2 DtmUIConnector

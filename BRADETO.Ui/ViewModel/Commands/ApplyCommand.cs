@@ -27,13 +27,13 @@ namespace BRADETO.Ui.ViewModel.Commands
         /// </summary>
         /// <param name="dispatcher"></param>
         /// <param name="editContextManager"></param>
-        public ApplyCommand(Dispatcher dispatcher, EditContextManager editContextManager, ILogger _Log)
+        public ApplyCommand(Dispatcher dispatcher, EditContextManager editContextManager, ILogger log)
         {
             this.editContextManager = editContextManager;
             this.editContextManager.ActiveEditContextChanged += ActiveEditContextChanged;
 
             this.dispatcher = dispatcher;
-            this._Log = _Log;
+            this._Log = log;
         }
 
         /// <summary>

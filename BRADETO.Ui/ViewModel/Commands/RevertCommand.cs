@@ -14,7 +14,7 @@ namespace BRADETO.Ui.ViewModel.Commands
     /// </summary>
     internal class RevertCommand : ICommand, IDisposable
     {
-        private EditContextManager deviceUiHostViewModel;
+        private EditContextManager editContextManager;
         private Dispatcher dispatcher;
         private EditContext _activeEditContext;
         private ILogger _Log;
@@ -28,14 +28,14 @@ namespace BRADETO.Ui.ViewModel.Commands
         /// constructor to intialize editcontext manager,dispatcher and logger
         /// </summary>
         /// <param name="dispatcher"></param>
-        /// <param name="deviceUiHostViewModel"></param>
-        public RevertCommand(Dispatcher dispatcher, EditContextManager deviceUiHostViewModel, ILogger _Log)
+        /// <param name="editContextManager"></param>
+        public RevertCommand(Dispatcher dispatcher, EditContextManager editContextManager, ILogger log)
         {
-            this.deviceUiHostViewModel = deviceUiHostViewModel;
-            this.deviceUiHostViewModel.ActiveEditContextChanged += ActiveEditContextChanged;
+            this.editContextManager = editContextManager;
+            this.editContextManager.ActiveEditContextChanged += ActiveEditContextChanged;
 
             this.dispatcher = dispatcher;
-            this._Log = _Log;
+            this._Log = log;
         }
 
 
@@ -158,10 +158,10 @@ namespace BRADETO.Ui.ViewModel.Commands
         {
             if (isDisposable)
             {
-                if (deviceUiHostViewModel != null)
+                if (editContextManager != null)
                 {
-                    deviceUiHostViewModel.ActiveEditContextChanged -= ActiveEditContextChanged;
-                    deviceUiHostViewModel = null;
+                    editContextManager.ActiveEditContextChanged -= ActiveEditContextChanged;
+                    editContextManager = null;
                 }
 
                 if (_activeEditContext != null)
