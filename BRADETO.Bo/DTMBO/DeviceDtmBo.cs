@@ -469,6 +469,7 @@ namespace BRADETO.Bo.DTMBO
             RegistryKey key3 = k.CreateSubKey(strProtocol, RegistryKeyPermissionCheck.ReadWriteSubTree);
             key3.SetValue("", BusProtocols.HART.ToString());
             key3.Close();
+            k.Close();
         }
 
         [ComUnregisterFunction]
@@ -477,6 +478,7 @@ namespace BRADETO.Bo.DTMBO
             StringBuilder s = new StringBuilder(key);
             s.Replace("HKEY_CLASSES_ROOT\\", "");
             RegistryKey k = Registry.ClassesRoot.OpenSubKey(s.ToString(), true);
+            k?.Close();
 
             Registry.ClassesRoot.DeleteSubKeyTree(s.ToString());
         }
@@ -865,6 +867,7 @@ namespace BRADETO.Bo.DTMBO
             catch (Exception ex)
             {
                 _Log.Error($"DeviceDtmBo::(X) Save(UCOMIPropertyBag pPropBag, bool fClearDirty, bool fSaveAllProperties): {ex.ToString()}");
+                throw;
             }
 
             _Log.Info("DeviceDtmBo:: (-) Save(UCOMIPropertyBag pPropBag, bool fClearDirty, bool fSaveAllProperties): Success");
@@ -1017,6 +1020,7 @@ namespace BRADETO.Bo.DTMBO
             catch (Exception e)
             {
                 _Log.Error($"DeviceDtmBo::Load(UCOMIPropertyBag pPropBag, UCOMIErrorLog pErrorLog) (-) Failed: {e.ToString()}");
+                throw;
             }
 
             _Log.Info("DeviceDtmBo::Load(UCOMIPropertyBag pPropBag, UCOMIErrorLog pErrorLog) (-) Success");
@@ -1340,11 +1344,11 @@ namespace BRADETO.Bo.DTMBO
                      }
                      finally
                      {
-                         _InvokeIdMap.Remove(invokeId);
+                         lock (_InvokeIdMap) _InvokeIdMap.Remove(invokeId);
                      }
                  }, null);
 
-                _InvokeIdMap.Add(invokeId, asyncResult);
+                lock (_InvokeIdMap) if (!asyncResult.IsCompleted) _InvokeIdMap.Add(invokeId, asyncResult);
             }
             catch (Exception ex)
             {
@@ -1405,11 +1409,11 @@ namespace BRADETO.Bo.DTMBO
                     }
                     finally
                     {
-                        _InvokeIdMap.Remove(invokeId);
+                        lock (_InvokeIdMap) _InvokeIdMap.Remove(invokeId);
                     }
                 }, null);
 
-                _InvokeIdMap.Add(invokeId, asyncResult);
+                lock (_InvokeIdMap) if (!asyncResult.IsCompleted) _InvokeIdMap.Add(invokeId, asyncResult);
             }
             catch (Exception ex)
             {
@@ -1484,11 +1488,11 @@ namespace BRADETO.Bo.DTMBO
                    }
                    finally
                    {
-                       _InvokeIdMap.Remove(invokeId);
+                       lock (_InvokeIdMap) _InvokeIdMap.Remove(invokeId);
                    }
                }, null);
 
-                _InvokeIdMap.Add(invokeId, asyncResult);
+                lock (_InvokeIdMap) if (!asyncResult.IsCompleted) _InvokeIdMap.Add(invokeId, asyncResult);
             }
             catch (Exception ex)
             {
@@ -2283,7 +2287,7 @@ namespace BRADETO.Bo.DTMBO
                         }
                         finally
                         {
-                            _InvokeIdMap.Remove(invokeId);
+                            lock (_InvokeIdMap) _InvokeIdMap.Remove(invokeId);
                             if (_DeviceModel != null)
                             {
                                 // mark action executions in completed.
@@ -2293,7 +2297,7 @@ namespace BRADETO.Bo.DTMBO
                         }
                     }, null);
 
-                _InvokeIdMap.Add(invokeId, asyncResult);
+                lock (_InvokeIdMap) if (!asyncResult.IsCompleted) _InvokeIdMap.Add(invokeId, asyncResult);
             }
             catch (Exception ex)
             {
@@ -2371,6 +2375,8 @@ namespace BRADETO.Bo.DTMBO
                             if (downloadResult == null)
                             {
                                 _Log.Error("DeviceDtmBo::GetUipPackageStream : result is NULL.");
+                                response.IsErrorResponse = true;
+                                InvokeUiResponse(response);
                                 return;
                             }
 

@@ -96,7 +96,6 @@ namespace BRADETO.Bo.DTMBO
                 case DataType.UINT32:
                 case DataType.INT32://Converts UInt32 data type to equivalent FDT DataType(Integer)
                     return FdtDataType.Integer;
-                case DataType.UINT64:
                 case DataType.FLOAT:
                     return FdtDataType.Float;
                 case DataType.STRING:
@@ -105,6 +104,7 @@ namespace BRADETO.Bo.DTMBO
                     return FdtDataType.Double;
                 case DataType.FLAGS_BySIZE:
                     return FdtDataType.Byte;
+                case DataType.UINT64:
                 case DataType.INT64:
                     return FdtDataType.Decimal;
                 case DataType.ENUMERATED:

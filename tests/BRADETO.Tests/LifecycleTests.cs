@@ -37,13 +37,19 @@ namespace BRADETO.Tests
         }
 
         [Fact]
-        public void InitializeFailsForAnUnknownDeviceAndForAPackageThatNeedsALicence()
+        public void InitializeFailsForAnUnknownDeviceAnUnsupportedProfileAndAPackageThatNeedsALicence()
         {
             using (new PackageFolder(package => package.Replace("DeviceName=\"BRITEBEX\"", "DeviceName=\"OTHER\"")))
             {
                 var frame = new TestFrame();
                 Assert.False(frame.Create().InitNew());
                 Assert.NotEmpty(frame.Messages);
+            }
+            using (new PackageFolder(package => package.Replace("Profile=\"hart_fsk\"", "Profile=\"modbus_tcp\"")))
+            {
+                var frame = new TestFrame();
+                Assert.False(frame.Create().InitNew());
+                Assert.DoesNotContain(frame.Messages, m => m.Contains("Object reference"));
             }
             using (new PackageFolder(package => package.Replace("Licensed=\"false\"", "Licensed=\"true\"")))
             {

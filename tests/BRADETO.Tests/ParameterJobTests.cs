@@ -82,12 +82,14 @@ namespace BRADETO.Tests
             Assert.Null(frame.Parameter("/ParameterSet/pv"));
 
             using (new PackageFolder(package => package.Replace("Type=\"FLOAT\" Unit=\"kPa\" UnitId=\"12\" Min=\"-100\" Max=\"1000\" Offline=\"100\"",
-                "Type=\"DOUBLE\" Unit=\"kPa\" UnitId=\"12\" Min=\"-100\" Max=\"1000\" Offline=\"-50\"")))
+                "Type=\"DOUBLE\" Unit=\"kPa\" UnitId=\"12\" Min=\"-100\" Max=\"1000\" Offline=\"-50\"")
+                .Replace("Min=\"0\" Max=\"63\" Offline=\"0\"", "Offline=\"16777217\"")))
             {
                 frame = new TestFrame();
                 frame.CreateInitialized();
 
                 Assert.Equal("-50", frame.Parameter("/ParameterSet/upper_range"));
+                Assert.Equal("16777217", frame.Parameter("/ParameterSet/poll_address"));
             }
         }
 
@@ -161,9 +163,14 @@ namespace BRADETO.Tests
             {
                 Task<string> print = Task.Run(() => frame.Dtm.GetDocumentation(1, uDTM.DataTypes.OperationMode.Offline));
                 Assert.True(TestFrame.Eventually(() => print.IsCompleted));
+
+                File.WriteAllText(report, "<Report");
+                Assert.ThrowsAny<System.Exception>(() => frame.Dtm.GetDocumentation(1, uDTM.DataTypes.OperationMode.Offline));
+                new FileStream(report, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
             }
             finally
             {
+                File.Delete(report);
                 File.Move(report + ".off", report);
             }
         }
@@ -187,6 +194,16 @@ namespace BRADETO.Tests
             var fromBag = new TestFrame();
             fromBag.Create().Load(bag, null);
             Assert.Equal("2.5", fromBag.Parameter(Damping));
+        }
+
+        [Fact]
+        public void SaveAndLoadOfAPropertyBagTellTheFrameWhenTheyFail()
+        {
+            var bag = new PropertyBag();
+            Assert.ThrowsAny<System.Exception>(() => new TestFrame().Create().Save(bag, true, true));
+
+            bag.Properties["PersistenceData"] = "unreadable";
+            Assert.ThrowsAny<System.Exception>(() => new TestFrame().Create().Load(bag, null));
         }
 
         [Fact]

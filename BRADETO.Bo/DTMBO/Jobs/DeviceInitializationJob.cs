@@ -142,6 +142,10 @@ namespace BRADETO.Bo.DTMBO.Jobs
             VMRInfo vmrInfo = new VMRInfo();
             string commProfile = "hart_fsk";
             CommunicationInterface supportedInterface = GetSupportedCommunicationProfile(catalogItem, ref commProfile);
+            if (supportedInterface == null)
+            {
+                return null;
+            }
             if (catalogItem.PackageType == PackageType.DEVICE || catalogItem.PackageType == PackageType.DEVICEWITHHOST)
             {
                 switch (commProfile)
@@ -263,7 +267,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
                 case "hart_ip":
                     return true;
             }
-            return true;
+            return false;
         }
         private int HexStringToDecimal(string hex)
         {

@@ -80,7 +80,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
                     }
                     catch (Exception ex)
                     {
-                        _Log.Exception("JobDownloadParameters:: Execute: Download Operation Failed {e.Message}", ex);
+                        _Log.Exception($"JobDownloadParameters:: Execute: Download Operation Failed {ex.Message}", ex);
                         _AsyncResult.Complete(false);
                     }
                 }, null);

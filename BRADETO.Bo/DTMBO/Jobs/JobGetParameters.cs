@@ -162,8 +162,6 @@ namespace BRADETO.Bo.DTMBO.Jobs
                                         {
                                             case FdtDataType.Byte:
                                             case FdtDataType.Float:
-                                            case FdtDataType.Int:
-                                            case FdtDataType.Index:
                                                 if (value == null || !IsNumber(value))
                                                 {
                                                     dtmVar = null;
@@ -174,6 +172,8 @@ namespace BRADETO.Bo.DTMBO.Jobs
                                                 dtmVar = DtmVariable.CreateNumberVariable(name, dataFormat, parsedData, string.Empty, string.Empty);
                                                 break;
 
+                                            case FdtDataType.Int:
+                                            case FdtDataType.Index:
                                             case FdtDataType.Double:
                                             case FdtDataType.Unsigned:
                                                 if (value == null || !IsNumber(value))
@@ -212,8 +212,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
                                                 else
                                                 {
                                                     _Logger.Info($"JobGetParameters::Execute:Failed to convert DateTime value");
-                                                    var parseddate = DateTime.UtcNow.ToShortDateString();
-                                                    dtmVar = DtmVariable.CreateStringVariable(name, dataFormat, parseddate);
+                                                    dtmVar = null;
                                                 }
                                                 break;
 
@@ -233,7 +232,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
                                                 else
                                                 {
                                                     _Logger.Info($"JobGetParameters::Execute:Failed to convert DateTime value");
-                                                    dtmVar = DtmVariable.CreateDateTimeVariable(name, dataFormat, DateTime.UtcNow);
+                                                    dtmVar = null;
                                                 }
                                                 break;
 

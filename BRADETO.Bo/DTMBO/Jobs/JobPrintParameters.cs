@@ -87,13 +87,13 @@ namespace BRADETO.Bo.DTMBO.Jobs
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(Report));
 
-                    TextReader reader = new StreamReader(reportPath);
-
-                    object objData = serializer.Deserialize(reader);
+                    object objData;
+                    using (TextReader reader = new StreamReader(reportPath))
+                    {
+                        objData = serializer.Deserialize(reader);
+                    }
 
                     var report = objData as Report;
-
-                    reader.Close();
 
                     uFdiDtm.DeviceBO.Common.Print print = report.Print.ToList().Where(P => P.ID == _FuncCallId).FirstOrDefault();
 
@@ -262,7 +262,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
                 }
                 catch (Exception ex)
                 {
-                    _Logger.Exception("uFDIDTM::Read:Failed to read the request,  ExceptionOccured => {ex.Message}", ex);
+                    _Logger.Exception($"uFDIDTM::Read:Failed to read the request,  ExceptionOccured => {ex.Message}", ex);
 
                     readResult.IsErrorResponse = true;
 
@@ -433,6 +433,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
                 }
                 catch (Exception ex)
                 {
+                    _Logger.Exception("JobPrintParameters:ReadParameterDescription:", ex);
                 }
             }, null);
         }
@@ -475,6 +476,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
                 }
                 catch (Exception ex)
                 {
+                    _Logger.Exception("JobPrintParameters:ReadParameterLabel:", ex);
                 }
             }, null);
         }
@@ -543,6 +545,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
                 }
                 catch (Exception ex)
                 {
+                    _Logger.Exception("JobPrintParameters:ReadParameterRange:", ex);
                 }
             }, null);
         }

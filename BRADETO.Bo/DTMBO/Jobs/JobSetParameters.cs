@@ -113,7 +113,7 @@ namespace BRADETO.Bo.DTMBO.Jobs
             }
             catch (Exception ex)
             {
-                _Logger.Exception("JobSetParameters::SetDtmVariables: Failed to load dmsGetParameters {ex.Message}", ex);
+                _Logger.Exception($"JobSetParameters::SetDtmVariables: Failed to load dmsGetParameters {ex.Message}", ex);
                 _AsyncResult.Complete(true);
             }
         }

@@ -76,14 +76,14 @@ namespace BRADETO.Bo.DTMBO.Jobs
                     }
                     catch (Exception e)
                     {
-                        _Log.Exception("JobUploadParameters:: Execute: Failed to upload result {e.Message}", e);
+                        _Log.Exception($"JobUploadParameters:: Execute: Failed to upload result {e.Message}", e);
                         _AsyncResult.Complete(false);
                     }
                 }), null);
             }
             catch (System.Exception e)
             {
-                _Log.Exception("JobUploadParameters:: Execute: Failed to upload result {e.Message}", e);
+                _Log.Exception($"JobUploadParameters:: Execute: Failed to upload result {e.Message}", e);
                 _AsyncResult.Complete(false);
             }
         }
