@@ -125,7 +125,7 @@ namespace BRADETO.Ui
             }
             catch (Exception ex)
             {
-                _Log.Exception("UIDeviceModel :: AddDeviceRootMenuList: Exception Occured {e.Message}",ex);
+                _Log.Exception($"UIDeviceModel :: AddDeviceRootMenuList: Exception Occured {ex.Message}",ex);
                 _Log.Error(ex.Message);
             }
 
@@ -143,7 +143,6 @@ namespace BRADETO.Ui
 
             try
             {
-                retVal = true;
                 _DeviceUiHost.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
                     new Action(() =>
                     {
@@ -152,6 +151,7 @@ namespace BRADETO.Ui
                             _DeviceUiHost.IsEnabled = value;
                         }
                     }));
+                retVal = true;
             }
             catch (Exception ex)
             {

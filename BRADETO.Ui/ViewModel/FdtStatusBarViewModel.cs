@@ -443,7 +443,9 @@ namespace BRADETO.Ui.ViewModel
                         : new BitmapImage(
                               new Uri("pack://application:,,,/BRADETO.Ui;component/Resources/database.ico"));
 
-                    DataSourceStatus = _DtmInfo.StateMachine == DTMState.DTM_CONNECTED ? "Device" : "Dataset";
+                    DataSourceStatus = _DtmInfo.StateMachine == DTMState.DTM_CONNECTED
+                        ? _Resources.GetString("Res_Device")
+                        : _Resources.GetString("Res_DataSet");
                 }
             }
             else

@@ -107,14 +107,15 @@ namespace BRADETO.Ui.ViewModel.Commands
             }
             else
             {
-                _activeEditContext.DeviceUiHostViewModel.IsShowProgressView = true;
+                EditContext editContext = _activeEditContext;
+                editContext.DeviceUiHostViewModel.IsShowProgressView = true;
                 try
                 {
-                    _activeEditContext.BeginCommit(asyncResult =>
+                    editContext.BeginCommit(asyncResult =>
                     {
                         try
                         {
-                            _activeEditContext.EndCommit(asyncResult);
+                            editContext.EndCommit(asyncResult);
                         }
                         catch (Exception ex)
                         {
@@ -122,7 +123,7 @@ namespace BRADETO.Ui.ViewModel.Commands
                         }
                         finally
                         {
-                            _activeEditContext.DeviceUiHostViewModel.IsShowProgressView = false;
+                            editContext.DeviceUiHostViewModel.IsShowProgressView = false;
                         }
                     }, null);
                 }
@@ -130,7 +131,7 @@ namespace BRADETO.Ui.ViewModel.Commands
                 {
                     _Log.Error(string.Format(
                         "ApplyCommand::Execute:EditContext's BeginCommit is failed \n {0}", ex.ToString()));
-                    _activeEditContext.DeviceUiHostViewModel.IsShowProgressView = false;
+                    editContext.DeviceUiHostViewModel.IsShowProgressView = false;
                 }
                 _Log.Info("ApplyCommand (-)  Execute");
             }

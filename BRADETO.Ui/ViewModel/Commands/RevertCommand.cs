@@ -115,14 +115,15 @@ namespace BRADETO.Ui.ViewModel.Commands
             }
             else
             {
-                _activeEditContext.DeviceUiHostViewModel.IsShowProgressView = true;
+                EditContext editContext = _activeEditContext;
+                editContext.DeviceUiHostViewModel.IsShowProgressView = true;
                 try
                 {
-                    _activeEditContext.BeginRevert(asyncResult =>
+                    editContext.BeginRevert(asyncResult =>
                     {
                         try
                         {
-                            _activeEditContext.EndRevert(asyncResult);
+                            editContext.EndRevert(asyncResult);
                         }
                         catch (Exception ex)
                         {
@@ -130,7 +131,7 @@ namespace BRADETO.Ui.ViewModel.Commands
                         }
                         finally
                         {
-                            _activeEditContext.DeviceUiHostViewModel.IsShowProgressView = false;
+                            editContext.DeviceUiHostViewModel.IsShowProgressView = false;
                         }
                     }, null);
                 }
@@ -139,7 +140,7 @@ namespace BRADETO.Ui.ViewModel.Commands
                     _Log.Error(string.Format(
 
                                "RevertCommand::Execute:EditContext's BeginRevert is failed \n {0}", ex.ToString()));
-                    _activeEditContext.DeviceUiHostViewModel.IsShowProgressView = false;
+                    editContext.DeviceUiHostViewModel.IsShowProgressView = false;
                 }
                 _Log.Info("RevertCommand (-) Execute");
             }
